@@ -172,7 +172,7 @@ public sealed class TextEditor
 
     private void Remove(int start, int length)
     {
-        Item.Replace(start, length, "", style: null);
+        Item.Replace(start, length, "", format: null);
         MoveTo(start);
     }
 
