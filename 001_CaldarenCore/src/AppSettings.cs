@@ -21,6 +21,9 @@ public sealed class AppSettings
     /// <summary>Paths of layout template files (.arp), most recent first.</summary>
     public List<string> LayoutTemplates { get; set; } = [];
 
+    /// <summary>Paths of recently opened and saved works, most recent first.</summary>
+    public List<string> RecentWorks { get; set; } = [];
+
     /// <summary>Calibration per printer name.</summary>
     public Dictionary<string, PrintCalibration> Calibrations { get; set; } = [];
 
