@@ -803,7 +803,7 @@ public sealed class PageView : FrameworkElement
         {
             dc.DrawRectangle(null, new Pen(accent, ReferenceEquals(f, _selected) ? 2.5 : 1.5), ToScreen(_document.OutputRect(f)));
         }
-        var box = ToScreen(ArrangeTools.Bounds(frames.Select(_document.OutputRect).ToList()));
+        var box = ToScreen(RectMm.Union(frames.Select(_document.OutputRect).ToList()));
         dc.DrawRectangle(null, new Pen(accent, 1) { DashStyle = DashStyles.Dash }, Rect.Inflate(box, 4, 4));
         var readout = Text($"{frames.Count} kuvaa valittu", 12, Brushes.White);
         var bx = Math.Clamp(box.X + (box.Width - readout.Width - 12) / 2, Ruler, Math.Max(Ruler, ActualWidth - readout.Width - 12));
