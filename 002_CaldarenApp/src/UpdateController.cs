@@ -142,6 +142,81 @@ public sealed partial class UpdateController
         }
     }
 
+    private async Task InstallAsync(UpdateInfo update)
+    {
+        // A second check finishing while the installer downloads does not start another download.
+        if (_installing)
+        {
+            return;
+        }
+        _installing = true;
+        try
+        {
+            string installer;
+            try
+            {
+                _host.SetStatus("Ladataan Caldaren " + update.Version + "…", false);
+                installer = await UpdateDownloader.DownloadAsync(DownloadHttp, update, UpdateFolder, default);
+            }
+            catch (Exception error) when (error is HttpRequestException or TaskCanceledException
+                or IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                // A checksum mismatch is logged like invalid update data; the update is still offered
+                // in the browser.
+                if (error is InvalidDataException)
+                {
+                    App.Log.Write("Päivityksen lataus", error);
+                }
+                _host.SetStatus("Päivityksen lataus ei onnistunut.", true);
+                Show(update);
+                return;
+            }
+            // Closing the window now would interrupt the user's work, so the installer is only shown
+            // in its folder, once per session, to be run when the work is done.
+            if (_host.WorkInProgress)
+            {
+                _host.SetStatus("Caldaren " + update.Version + " on ladattu. Asenna se, kun työ on valmis.", false);
+                if (!_folderShown)
+                {
+                    _folderShown = true;
+                    OpenInExplorer(installer);
+                }
+                return;
+            }
+            var answer = MessageBox.Show(_host.Owner,
+                $"Caldaren {update.Version} on ladattu. Sinulla on versio {AppVersion}." + (update.Notes is null ? "" : "\n\n" + update.Notes)
+                + "\n\nKyllä = asenna nyt (Caldaren suljetaan)\nEi = muistuta myöhemmin\nPeruuta = ohita tämä versio",
+                "Caldaren-päivitys", MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
+            if (answer == MessageBoxResult.Cancel)
+            {
+                _host.Settings.SkippedUpdate = update.Version;
+                _host.SaveSettingsQuietly();
+                return;
+            }
+            if (answer != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            try
+            {
+                Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+            }
+            catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException)
+            {
+                // Declining the elevation prompt lands here too; the installer can then be run by hand.
+                _host.SetStatus("Asennusohjelman käynnistys ei onnistunut.", true);
+                OpenInExplorer(installer);
+                return;
+            }
+            // The installer replaces the program's files, so the window closes to let it.
+            _host.Owner.Close();
+        }
+        finally
+        {
+            _installing = false;
+        }
+    }
+
     private static void OpenInExplorer(string path)
     {
         try
