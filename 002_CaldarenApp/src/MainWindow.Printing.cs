@@ -18,6 +18,55 @@ public partial class MainWindow
 
     void Test_Click(object sender, System.Windows.RoutedEventArgs e) => _print.PrintTest();
 
+    /// <summary>The "TULOSTA" button prints the sheet on view; "TULOSTA KAIKKI" prints the rest.</summary>
+    void Print_Click(object sender, System.Windows.RoutedEventArgs e) => PrintPages([_document]);
+
+    /// <summary>
+    /// Saves every sheet with content into one PDF file, in the background with progress and cancel,
+    /// as the image export does.
+    /// </summary>
+    async void Pdf_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var pages = _pages.Pages.Where(PageSet.HasContent).ToList();
+        if (pages.Count == 0)
+        {
+            SetStatus("Arkilla ei ole vielä kuvia eikä tekstejä.", true);
+            return;
+        }
+        if (_work.ReportBusy() || !ConfirmResolution(pages, "Tallennetaanko")) return;
+        var dialog = new SaveFileDialog
+        {
+            Filter = "PDF-tiedosto (*.pdf)|*.pdf",
+            DefaultExt = ".pdf",
+            FileName = _projectPath is null ? "Caldaren" : System.IO.Path.GetFileNameWithoutExtension(_projectPath),
+            Title = "Tallenna PDF",
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        // Pages are copied on the UI thread; they are rendered on the export thread.
+        var snapshot = pages.Select(PrintJob.Snapshot).ToList();
+        using var cancel = _work.Begin("PDF-tallennus", "Tallennetaan PDF:ää", snapshot.Count);
+        SetStatus("Tallennetaan PDF-tiedostoa " + System.IO.Path.GetFileName(dialog.FileName) + "…", false);
+        try
+        {
+            await PrintJob.ExportPdfAsync(snapshot, dialog.FileName, new PdfOptions(),
+                new System.Progress<int>(_work.Progress), cancel.Token);
+            SetStatus("PDF tallennettu: " + dialog.FileName, false);
+        }
+        catch (System.OperationCanceledException)
+        {
+            SetStatus("PDF-tallennus keskeytettiin. Tiedostoa ei tallennettu.", true);
+        }
+        catch (System.Exception exception) when (exception is System.IO.IOException or System.UnauthorizedAccessException
+            or System.OutOfMemoryException or System.InvalidOperationException or System.NotSupportedException)
+        {
+            ShowError("PDF-tiedoston tallennus epäonnistui", exception);
+        }
+        finally
+        {
+            _work.End();
+        }
+    }
+
     int ReadCopies()
     {
         // Text that does not parse gives 1, and other values are clamped to 1..999. Writing the

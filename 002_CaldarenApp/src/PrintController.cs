@@ -307,4 +307,56 @@ public sealed partial class PrintController
 
         return true;
     }
+
+    /// <summary>
+    /// Lähettää arkit valitulle tulostimelle taustalla. Edistyminen ja peruutus kulkevat ikkunan
+    /// taustatyön kautta, ja virheet kirjataan lokiin.
+    /// </summary>
+    private async void Send(string jobName, IReadOnlyList<PageDocument> pages,
+        Func<PageDocument, System.Windows.Media.Visual> createVisual, int copies)
+    {
+        if (_host.Work.ReportBusy())
+        {
+            return;
+        }
+
+        // The ticket is prepared again with the copy count; Setup holds one copy only.
+        System.Printing.PrintTicket ticket;
+        try
+        {
+            ticket = Printer!.Prepare(Document.Paper, Document.Landscape, Document.Borderless, copies).Ticket;
+        }
+        catch (Exception ex) when (PrinterService.IsPrinterError(ex))
+        {
+            _host.ShowError("Tulostimen asetusten luku epäonnistui", ex);
+            return;
+        }
+
+        // The pages are copied here on the UI thread and drawn on the print thread, so edits made
+        // while the job runs do not reach it.
+        List<PageDocument> snapshot = pages.Select(PrintJob.Snapshot).ToList();
+        var size = new Size(Units.MmToDip(Document.PageWidth), Units.MmToDip(Document.PageHeight));
+        using var cancel = _host.Work.Begin("Tulostus", "Tulostetaan arkkia", snapshot.Count);
+        _host.SetStatus($"Lähetetään tulostimelle ”{Printer.Name}”…", false);
+        try
+        {
+            await PrintJob.RunAsync(Printer.Name, ticket, jobName, snapshot.Count, size,
+                i => createVisual(snapshot[i]), new Progress<int>(_host.Work.Progress), cancel.Token);
+            _host.SetStatus(snapshot.Count == 1
+                ? "Arkki lähetetty tulostimelle."
+                : $"{snapshot.Count} arkkia lähetetty tulostimelle.", false);
+        }
+        catch (OperationCanceledException)
+        {
+            _host.SetStatus("Tulostus peruttiin.", true);
+        }
+        catch (Exception ex) when (PrinterService.IsPrinterError(ex))
+        {
+            _host.ShowError("Tulostus epäonnistui", ex);
+        }
+        finally
+        {
+            _host.Work.End();
+        }
+    }
 }
