@@ -80,6 +80,15 @@ public sealed class Frame
         ImagePlacement.ImageRect(MatInner(frame), ImagePixelWidth, ImagePixelHeight, Fit, PanX, PanY, Zoom);
 
     /// <summary>
+    /// Whether the frame reaches past the paper. The frame does not know the sheet's orientation,
+    /// so it counts as on the paper when it lies within it either way up. Contains allows 0.05 mm,
+    /// the same slack LayoutEngine gives cells that fill the page exactly.
+    /// </summary>
+    public bool Overflows(PaperSize paper) =>
+        !new RectMm(0, 0, paper.WidthMm, paper.HeightMm).Contains(Rect)
+        && !new RectMm(0, 0, paper.HeightMm, paper.WidthMm).Contains(Rect);
+
+    /// <summary>
     /// Resets orientation, crop, flips and colour adjustments, but keeps Rect, Fit, Locked and
     /// Slot. A null image leaves any shape in place.
     /// </summary>

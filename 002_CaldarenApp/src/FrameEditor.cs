@@ -77,7 +77,7 @@ public sealed class FrameEditor : StackPanel
 
     public Func<ImageAsset, bool> IsUpscaled { get; set; } = _ => false;
 
-    public Func<LengthUnit> Unit { get; set; } = () => LengthUnit.Millimeter;
+    public Func<LengthUnit> Unit { get; set; } = () => LengthUnit.Millimetres;
 
     public FrameEditor()
     {
@@ -316,14 +316,14 @@ public sealed class FrameEditor : StackPanel
         _dpi.Text = $"Tarkkuus {dpi:0} dpi – {verb}\n{frame.ImagePixelWidth} × {frame.ImagePixelHeight} px";
         _dpi.Foreground = level switch
         {
-            ResolutionLevel.Draft => Brushes.DarkGreen,
-            ResolutionLevel.Good => Brushes.DarkOrange,
+            ResolutionLevel.Good => Brushes.DarkGreen,
+            ResolutionLevel.Fair => Brushes.DarkOrange,
             _ => Brushes.Firebrick,
         };
 
         // An upscale is offered only below the Draft level, for images not already upscaled, and
         // never for passport-size frames. The target is 220 dpi.
-        var factor = (level != ResolutionLevel.Draft && !IsUpscaled(frame.Image!) && !isPassport)
+        var factor = (level != ResolutionLevel.Good && !IsUpscaled(frame.Image!) && !isPassport)
             ? Upscaling.Suggest(frame.Image!.PixelWidth, frame.Image.PixelHeight, dpi, 220)
             : null;
         // 0 stands for no suggestion. The button is hidden in that case, so a factor of 0 is never
@@ -383,19 +383,19 @@ public sealed class FrameEditor : StackPanel
         }
 
         var lockAspect = _aspect.IsChecked == true;
-        if (ReferenceEquals(source, _x)) rect.X = value;
-        else if (ReferenceEquals(source, _y)) rect.Y = value;
+        if (ReferenceEquals(source, _x)) rect = rect with { X = value };
+        else if (ReferenceEquals(source, _y)) rect = rect with { Y = value };
         else if (ReferenceEquals(source, _w))
         {
-            rect.Width = value;
+            rect = rect with { Width = value };
             // With the aspect locked, height scales by new width over old width. For example, 100
             // × 50 set to width 80 gives height 50 × 80 / 100 = 40.
-            rect.Height = lockAspect ? rect.Height * value / frame.Rect.Width : rect.Height;
+            rect = rect with { Height = lockAspect ? rect.Height * value / frame.Rect.Width : rect.Height };
         }
         else
         {
-            rect.Height = value;
-            rect.Width = lockAspect ? rect.Width * value / frame.Rect.Height : rect.Width;
+            rect = rect with { Height = value };
+            rect = rect with { Width = lockAspect ? rect.Width * value / frame.Rect.Height : rect.Width };
         }
         frame.Rect = rect;
 

@@ -205,7 +205,7 @@ public sealed partial class LookPanel : StackPanel
     /// The unit is read through this delegate at format time, so a changed unit shows on the next
     /// Show.
     /// </summary>
-    public Func<LengthUnit> Unit { get; set; } = () => LengthUnit.Millimetre;
+    public Func<LengthUnit> Unit { get; set; } = () => LengthUnit.Millimetres;
     public event Action? Changed;
 
     /// <summary>Copy these settings to every image on the sheet.</summary>

@@ -167,7 +167,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         bool allLocked = Group.All(f => f.Locked);
         // With a mixed selection the action locks all frames. Only when every frame is already
         // locked does it unlock them.
-        items.Add(Item("Lukitse paikalleen", () => LockGroup(!allLocked), isChecked: allLocked));
+        items.Add(Item("Lukitse paikalleen", () => LockGroup(!allLocked), check: allLocked));
         items.Add(new System.Windows.Controls.Separator());
         items.Add(Item($"Poista {count} kuvaa arkilta", RemoveGroup, gesture: "Del"));
     }

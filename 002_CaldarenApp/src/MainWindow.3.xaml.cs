@@ -178,7 +178,7 @@ public partial class MainWindow
                 ? "Kuvasta ei löytynyt kohdetta, joten tausta poistui kokonaan. "
                 : "Tausta poistettu" + (cropped ? " ja kuva rajattu kohteen mukaan. " : ". ")) +
             "Tallennettu: " + cutout.Path + ". Alkuperäinen kuva ei muuttunut; Ctrl+Z palauttaa sen.",
-            isError: bounds is null);
+            warning: bounds is null);
     }
 
     /// <summary>Kytkee säätöpaneelin rajaus- ja parannustoiminnot.</summary>
@@ -281,7 +281,7 @@ public partial class MainWindow
         ImageLook? look = ImageLooks.Suggest(frame);
         if (look is null)
         {
-            SetStatus("Kuvaa ei voitu lukea.", isError: true);
+            SetStatus("Kuvaa ei voitu lukea.", warning: true);
             return;
         }
         frame.Look = look.Sanitized();
@@ -375,7 +375,7 @@ public partial class MainWindow
                 SetStatus(
                     "Ruutu ei ole passikuvan kokoinen (36 × 47 mm). " +
                     "Valitse pohjaksi Passikuva 36 × 47 mm.",
-                    isError: true);
+                    warning: true);
                 return;
             }
         }
@@ -428,7 +428,7 @@ public partial class MainWindow
             SetStatus(
                 "Kuvasta ei löytynyt kasvoja. Passikuvassa kasvojen pitää näkyä suoraan edestä. " +
                 "Voit rajata kuvan itse (Rajaa kuva…).",
-                isError: true);
+                warning: true);
             return;
         }
         // The user may have moved, replaced or deleted the frame while face detection was running.
@@ -474,7 +474,7 @@ public partial class MainWindow
                 : "Kasvot sovitettu passikuvaan, mutta " +
                   string.Join("; ", problems) +
                   ". Tarkista oranssit apuviivat (eivät tulostu).",
-            isError: problems.Count > 0);
+            warning: problems.Count > 0);
     }
 
     /// <summary>What stops the photo from being a proper passport photo: only meaningful, fixed reasons.</summary>
@@ -628,7 +628,7 @@ public partial class MainWindow
                 ? centered == 1 ? "Kasvot keskitetty ruutuun." : "Kuvasta ei löytynyt kasvoja."
                 : $"Kasvot keskitetty {centered} kuvassa." +
                   (missing > 0 ? $" {missing} kuvasta ei löytynyt kasvoja." : ""),
-            isError: centered == 0);
+            warning: centered == 0);
     }
 
     /// <summary>
@@ -669,7 +669,7 @@ public partial class MainWindow
         List<PageDocument> source = _pages.Pages.Where(PageSet.HasContent).ToList();
         if (source.Count == 0)
         {
-            SetStatus("Arkilla ei ole vielä kuvia eikä tekstejä.", isError: true);
+            SetStatus("Arkilla ei ole vielä kuvia eikä tekstejä.", warning: true);
             return;
         }
         // The current page is used when it has content; otherwise the first page with content is.
@@ -700,7 +700,7 @@ public partial class MainWindow
             SetStatus(
                 $"Caldaren on liian suuri kuvaksi tällä tarkkuudella. Valitse enintään " +
                 $"{ImageExportOptions.MaxDpiFor(tooBig.PageWidth, tooBig.PageHeight)} dpi.",
-                isError: true);
+                warning: true);
             return;
         }
         if (!ConfirmResolution(targets, "Tallennetaanko"))
@@ -792,7 +792,7 @@ public partial class MainWindow
                 SetStatus(saved == 0
                     ? "Kuvana tallennus keskeytettiin. Tiedostoja ei tallennettu."
                     : $"Kuvana tallennus keskeytettiin. {saved} / {snapshot.Count} kuvaa ehdittiin tallentaa.",
-                    isError: true);
+                    warning: true);
                 return;
             }
             SetStatus(

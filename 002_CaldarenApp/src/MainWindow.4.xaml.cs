@@ -103,7 +103,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }, true, frame.Fit == FitMode.Stretch));
         size.Items.Add(Item("Palauta koko ja kohta", delegate
         {
-            ResetPlacement(frame);
+            _document.ResetPlacement(frame);
         }));
         size.Items.Add(new Separator());
         size.Items.Add(Item("Täytä caldaren", delegate
@@ -317,11 +317,11 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             MenuItem order = new MenuItem { Header = "Järjestys" };
             order.Items.Add(Item("Tuo eteen", delegate
             {
-                MoveSelectedInStack(forward: true);
+                MoveSelectedInStack(front: true);
             }, index < _document.Frames.Count - 1));
             order.Items.Add(Item("Vie taakse", delegate
             {
-                MoveSelectedInStack(forward: false);
+                MoveSelectedInStack(front: false);
             }, index > 0));
             items.Add(order);
         }
@@ -451,28 +451,28 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         RectMm boundary = (center ? _document.Page : _document.Printable);
         if (center)
         {
-            r.X = (boundary.Width - r.Width) / 2.0;
-            r.Y = (boundary.Height - r.Height) / 2.0;
+            r = r with { X = (boundary.Width - r.Width) / 2.0 };
+            r = r with { Y = (boundary.Height - r.Height) / 2.0 };
         }
 
         if (left)
         {
-            r.X = boundary.X;
+            r = r with { X = boundary.X };
         }
 
         if (right)
         {
-            r.X = boundary.Right - r.Width;
+            r = r with { X = boundary.Right - r.Width };
         }
 
         if (top)
         {
-            r.Y = boundary.Y;
+            r = r with { Y = boundary.Y };
         }
 
         if (bottom)
         {
-            r.Y = boundary.Bottom - r.Height;
+            r = r with { Y = boundary.Bottom - r.Height };
         }
 
         frame.Rect = r;
@@ -486,7 +486,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     {
         if (turns % 2 == 1)
         {
-            RotateImage(turns);
+            _document.RotateImage(frame, turns);
             return;
         }
 
@@ -532,7 +532,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         ImageAsset? image = frame.Image;
         if (image == null || !File.Exists(image.Path))
         {
-            SetStatus("Kuvatiedostoa ei löydy.", error: true);
+            SetStatus("Kuvatiedostoa ei löydy.", warning: true);
             return;
         }
 
@@ -604,7 +604,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         LookClip clip = _lookClip;
         if (clip == null)
         {
-            SetStatus("Ei kopioituja säätöjä. Kopioi ensin kuvan säädöt (Ctrl+Shift+C).", error: true);
+            SetStatus("Ei kopioituja säätöjä. Kopioi ensin kuvan säädöt (Ctrl+Shift+C).", warning: true);
             return;
         }
 
@@ -612,7 +612,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         List<Frame> images = targets.Where((Frame f) => f.Image != null).ToList();
         if (images.Count == 0)
         {
-            SetStatus("Valitse kuva, johon säädöt liitetään.", error: true);
+            SetStatus("Valitse kuva, johon säädöt liitetään.", warning: true);
             return;
         }
 
@@ -629,7 +629,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }
 
         RefreshFrame();
-        string what = ((parts == LookParts.Colors) ? "värit" : ((parts == LookParts.Decor) ? "kehys ja varjo" : ((parts != LookParts.Crop) ? "säädöt" : "rajaus")));
+        string what = ((parts == LookParts.Colors) ? "värit" : ((parts == LookParts.Decoration) ? "kehys ja varjo" : ((parts != LookParts.Crop) ? "säädöt" : "rajaus")));
         SetStatus((images.Count == 1) ? ("Liitetty: " + what + ".") : $"Liitetty: {what} {images.Count} kuvaan.");
     }
 
@@ -659,7 +659,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }, have));
         root.Items.Add(Item("Liitä vain kehys ja varjo", delegate
         {
-            PasteLook(targets(), LookParts.Decor);
+            PasteLook(targets(), LookParts.Decoration);
         }, have));
         root.Items.Add(Item("Liitä vain rajaus", delegate
         {
@@ -679,7 +679,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }
         else
         {
-            SetStatus("Valitse ensin kuva, jonka säädöt kopioidaan.", error: true);
+            SetStatus("Valitse ensin kuva, jonka säädöt kopioidaan.", warning: true);
         }
     }
 
@@ -723,7 +723,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         List<PageDocument> pages = _pages.Pages.Where(PageSet.HasContent).ToList();
         if (pages.Count == 0)
         {
-            SetStatus("Arkilla ei ole vielä kuvia eikä tekstejä.", error: true);
+            SetStatus("Arkilla ei ole vielä kuvia eikä tekstejä.", warning: true);
             return;
         }
 

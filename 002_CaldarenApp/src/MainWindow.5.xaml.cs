@@ -175,7 +175,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         // Shapes are only allowed in free layout.
         if (!_document.IsFree)
         {
-            SetStatus("Muodot ovat käytössä vapaassa sijoittelussa. Valitse pohjaksi ”Vapaa sijoittelu”.", error: true);
+            SetStatus("Muodot ovat käytössä vapaassa sijoittelussa. Valitse pohjaksi ”Vapaa sijoittelu”.", warning: true);
             return;
         }
 
@@ -231,12 +231,12 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         items.Add(stack);
 
         items.Add(new Separator());
-        items.Add(Item("Kopioi", CopySelected, check: null, shortcut: "Ctrl+C"));
-        items.Add(Item("Liitä", Paste, CanPaste, shortcut: "Ctrl+V"));
+        items.Add(Item("Kopioi", CopySelected, check: null, gesture: "Ctrl+C"));
+        items.Add(Item("Liitä", Paste, CanPaste, gesture: "Ctrl+V"));
         items.Add(Item("Monista", () => PasteFree(frame.Clone())));
         items.Add(Item("Lukitse paikalleen", () => frame.Locked = !frame.Locked, check: frame.Locked));
         items.Add(new Separator());
-        items.Add(Item("Poista arkilta", RemoveSelected, check: null, shortcut: "Del"));
+        items.Add(Item("Poista arkilta", RemoveSelected, check: null, gesture: "Del"));
     }
 
     private void SetBackground(uint? color)
@@ -435,7 +435,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         // An empty layout is not saved as a template.
         if (!LayoutTemplate.HasSomething(BuildProject()))
         {
-            SetStatus("Tee ensin sommittelu: lisää kuvia, tekstejä, muotoja tai tausta.", error: true);
+            SetStatus("Tee ensin sommittelu: lisää kuvia, tekstejä, muotoja tai tausta.", warning: true);
             return false;
         }
 
@@ -475,7 +475,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         if (kept > 0) message += $" Pohjaan kuuluvia kuvia: {kept}.";
         if (blank > 0) message += " " + (blank == 1 ? "1 kuva" : $"{blank} kuvaa") + " tallentui tyhjänä kuvapaikkana (logo: valikon ”Kuuluu pohjaan”).";
         if (result.Missing.Count > 0) message += $" {result.Missing.Count} kuvaa puuttui levyltä.";
-        SetStatus(message, error: result.Missing.Count > 0);
+        SetStatus(message, warning: result.Missing.Count > 0);
         return true;
     }
 
@@ -500,7 +500,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         // A result of zero or less means every image found a slot.
         SetStatus(untouched <= 0
             ? $"Kuvat sijoitettu pohjan paikkoihin ({_pages.Count} {(_pages.Count == 1 ? "caldaren" : "arkkia")})."
-            : $"Pohjassa ei ole tyhjiä kuvapaikkoja: {untouched} kuvaa jäi sijoittamatta.", error: untouched > 0);
+            : $"Pohjassa ei ole tyhjiä kuvapaikkoja: {untouched} kuvaa jäi sijoittamatta.", warning: untouched > 0);
     }
 
     private void InitUndo()

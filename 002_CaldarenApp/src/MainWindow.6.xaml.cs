@@ -269,15 +269,15 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     {
         var fit = LayoutEngine.BestOrientation(_document.Template, _document.Paper);
         // A count of zero means the cell fits no orientation. The document is then left unchanged.
-        if (fit.Count <= 0) return;
+        if (fit.Capacity <= 0) return;
         _document.Landscape = fit.Landscape;
-        _document.RotateCells = fit.Rotate;
+        _document.RotateCells = fit.RotateCells;
         ApplyLayout();
         var setup = _print.Setup;
         // No success message when the setup reports unsupported paper, so that warning is not
         // replaced.
         if (setup == null || setup.PaperSupported)
-            SetStatus(fit.Count == 1 ? "Arkille mahtuu 1 kuva." : $"Arkille mahtuu {fit.Count} kuvaa.", false);
+            SetStatus(fit.Capacity == 1 ? "Arkille mahtuu 1 kuva." : $"Arkille mahtuu {fit.Capacity} kuvaa.", false);
     }
 
     private void Option_Click(object sender, RoutedEventArgs e)
@@ -323,11 +323,11 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             _document.Paper = PaperSize.ByName(template.PaperName);
             _document.Landscape = template.Landscape;
         }
-        else if (template.Kind == TemplateKind.Passport)
+        else if (template.Kind == TemplateKind.FixedSize)
         {
             var fit = LayoutEngine.BestOrientation(template, _document.Paper);
             _document.Landscape = fit.Landscape;
-            _document.RotateCells = fit.Rotate;
+            _document.RotateCells = fit.RotateCells;
         }
         // When switching to a free layout, drop the empty frames the previous
         // layout left on each page.
@@ -352,14 +352,14 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             AddTemplateField("Rivit", t.Rows.ToString(), "",
                 s => ParseCount(s) is { } n ? t with { Rows = n } : null);
         }
-        if (t.Kind == TemplateKind.Passport)
+        if (t.Kind == TemplateKind.FixedSize)
         {
             AddLengthField("Kuvan lev.", t.CellWidthMm, 5,
                 mm => t with { CellWidthMm = mm });
             AddLengthField("Kuvan kork.", t.CellHeightMm, 5,
                 mm => t with { CellHeightMm = mm });
         }
-        if (t.Kind == TemplateKind.Grid || t.Kind == TemplateKind.Passport)
+        if (t.Kind == TemplateKind.Grid || t.Kind == TemplateKind.FixedSize)
         {
             AddLengthField("Reunus", t.MarginMm, 0,
                 mm => t.WithUniformSpacing(mm, t.GapMm));
@@ -440,15 +440,15 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             {
                 // The 0.05 mm tolerance absorbs rounding. For example, on 210 mm wide paper a 200
                 // mm cell with 10 mm margins needs 220 mm, so the margin message is shown.
-                if (_document.Template.Width + 2 * _document.Template.MarginMm
-                    > _document.Paper.Width + 0.05
-                    || _document.Template.MarginMm * 2 >= _document.Paper.Width - 0.05)
+                if (_document.Template.CellWidthMm + 2 * _document.Template.MarginMm
+                    > _document.Paper.WidthMm + 0.05
+                    || _document.Template.MarginMm * 2 >= _document.Paper.WidthMm - 0.05)
                     SetStatus($"Reunus ja välit eivät mahdu paperilla {_document.Paper.Name}; "
                         + "pienennä niitä tai valitse isompi paperi.", true);
                 else
                     SetStatus($"Paperi {_document.Paper.Name} on niin pieni, että kuva"
-                        + $" {Units.Cm(_document.Template.Width, Unit)} x"
-                        + $" {Units.Cm(_document.Template.Height, Unit)}"
+                        + $" {Units.Number(_document.Template.CellWidthMm, Unit)} x"
+                        + $" {Units.Number(_document.Template.CellHeightMm, Unit)}"
                         + $" {Units.Suffix(Unit)} ei mahdu sille.", true);
                 return;
             }
@@ -466,7 +466,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     {
         // A passport template is used as the draft so its cell size carries over. Otherwise the
         // draft is a 2×3 grid with a 10 mm margin and a 5 mm gap.
-        Template draft = _document.Template.Kind == TemplateKind.Passport
+        Template draft = _document.Template.Kind == TemplateKind.FixedSize
             ? _document.Template
             : new Template { Kind = TemplateKind.Grid, Columns = 2, Rows = 3, MarginMm = 10, GapMm = 5 };
         // The name is blanked so the user must enter one. Built-in names are refused, compared

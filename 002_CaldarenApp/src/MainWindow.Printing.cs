@@ -48,8 +48,8 @@ public partial class MainWindow
         ShowBackground();
         _updating = false;
         var kind = _document.Template.Kind;
-        RotateCellsButton.IsEnabled = kind is TemplateKind.GridList or TemplateKind.AutoFlow;
-        AutoButton.IsEnabled = kind == TemplateKind.AutoFlow;
+        RotateCellsButton.IsEnabled = kind is TemplateKind.Grid or TemplateKind.FixedSize;
+        AutoButton.IsEnabled = kind == TemplateKind.FixedSize;
         DeleteTemplateButton.IsEnabled = TemplateList.SelectedItem is Template t && _userTemplates.Contains(t);
         DriverButton.IsEnabled = _print.Printer != null;
         PrintButton.IsEnabled = TestButton.IsEnabled = CalibrateButton.IsEnabled = _print.Printer != null;
@@ -75,7 +75,7 @@ public partial class MainWindow
         var printable = _document.Printable;
         PageInfo.Text = $"{_document.Paper.Name} {Units.Number(_document.PageWidth, Unit)} × {Units.Format(_document.PageHeight, Unit)}   |   " +
                         $"tulostusalue {Units.Number(printable.Width, Unit)} × {Units.Format(printable.Height, Unit)}";
-        var scale = _document.OutputTransform.Scale;
+        var scale = _document.OutputTransform.scale;
         // Only the first matching message is shown, so the order of these checks sets their
         // priority.
         if (_print.Setup is { } setup && !setup.PaperSupported)
@@ -96,7 +96,7 @@ public partial class MainWindow
             SetStatus("Valmis.", false);
     }
 
-    void SetStatus(string text, bool warning)
+    void SetStatus(string text, bool warning = false)
     {
         _statusWarning = warning;
         StatusText.Text = text;

@@ -25,8 +25,8 @@ public sealed class PageDocument
 
     public bool IsFree => Template.Kind == TemplateKind.Free;
 
-    public double PageWidth => Paper.Oriented(Landscape).width;
-    public double PageHeight => Paper.Oriented(Landscape).height;
+    public double PageWidth => Paper.Oriented(Landscape).Width;
+    public double PageHeight => Paper.Oriented(Landscape).Height;
     public RectMm Page => new(0, 0, PageWidth, PageHeight);
     public RectMm Printable
     {
@@ -89,7 +89,7 @@ public sealed class PageDocument
     public IEnumerable<(Frame frame, double dpi)> WeakImages() =>
         Frames.Where(f => f.Image != null)
             .Select(f => (f, ResolutionOf(f)))
-            .Where(x => Resolution.Classify(x.Item2) == ResolutionLevel.Low);
+            .Where(x => Resolution.Classify(x.Item2) == ResolutionLevel.Poor);
 
     public bool HasClippedImages =>
         Frames.Any(f => VisibleImageRect(f) is { } visible && !Printable.Contains(visible, 0.2));
@@ -157,7 +157,7 @@ public sealed class PageDocument
         {
             frame.Rect = DefaultFreeRect(frame.ImagePixelWidth, frame.ImagePixelHeight);
             // In free mode the frame now matches the image's aspect, so filling would only crop.
-            if (frame.Fit == FitMode.FillFrame) frame.Fit = FitMode.Fit;
+            if (frame.Fit == FitMode.Fill) frame.Fit = FitMode.Fit;
         }
     }
 

@@ -266,7 +266,7 @@ public static class PageRenderer
             f => cache.GetValueOrDefault((f.Image!, f.QuarterTurns, f.Crop))
                 ?? (cache[(f.Image!, f.QuarterTurns, f.Crop)] =
                     f.Image!.FullResolution(f.QuarterTurns, scales[(f.Image!, f.QuarterTurns, f.Crop)], f.Crop)),
-            scale);
+            scale, TextRenderer.PrintDpi / 25.4, true);
         DrawCropMarks(dc, document, scale);
         if (rotated) dc.Pop();
         if (calibrated) dc.Pop();

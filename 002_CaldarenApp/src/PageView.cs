@@ -577,7 +577,7 @@ public sealed class PageView : FrameworkElement
             4 or 6 => Drag.TextStretchY,
             5 or 7 => Drag.TextStretchX,
             >= 0 and < 4 => Drag.TextSize,
-            _ when own && item.ActiveFill(_selectedLetter).Kind == FillKind.Picture => Drag.TextCover,
+            _ when own && item.ActiveFill(_selectedLetter).Kind == FillKind.Image => Drag.TextCover,
             _ => Drag.TextMove
         };
         _textHandle = handle;
@@ -680,7 +680,7 @@ public sealed class PageView : FrameworkElement
         var idx = ReferenceEquals(item, _selectedText) && item.OwnFill(_selectedLetter) is not null
             ? _selectedLetter : -1;
         var fill = item.ActiveFill(idx);
-        if (fill.Kind != FillKind.Picture) return false;
+        if (fill.Kind != FillKind.Image) return false;
         SelectedText = item;
         item.SetActiveFill(idx, fill with
         {
@@ -1219,7 +1219,7 @@ public sealed class PageView : FrameworkElement
                 {
                     var others = OtherRects();
                     (moved, var gx, var gy) = Snapping.Snap(moved, others,
-                        _document.PageWidth, _document.PageHeight, 6 / _scale, _document.Printable);
+                        _document.PageWidth, _document.PageHeight, 6 / _scale, _document.Printable, equalSpacing: true);
                     _guideX = gx; _guideY = gy;
                 }
                 // The leading frame decides where the group goes; the rest of the

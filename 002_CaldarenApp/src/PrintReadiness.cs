@@ -54,7 +54,7 @@ public static class PrintIssues
         if (weak.Count > 0)
         {
             var names = string.Join(", ", weak.Take(MaxListed).Select(w =>
-                $"{Path.GetFileName(w.Frame.Image.Path)} ({w.Dpi:0} dpi)"));
+                $"{Path.GetFileName(w.frame.Image.Path)} ({w.dpi:0} dpi)"));
             var more = weak.Count > MaxListed ? $" ja {weak.Count - MaxListed} muuta" : "";
             issues.Add(new PrintIssue(true,
                 $"Heikko tarkkuus (alle {150.0:0} dpi): {names}{more}. " +
@@ -65,7 +65,7 @@ public static class PrintIssues
             issues.Add(new PrintIssue(true, "Leikkuumerkeille ei ole tilaa tulostusalueella."));
 
         // Shrinking to fit is intended, so this is informational, not a problem to warn about.
-        var scale = doc.OutputTransform.Scale;
+        var scale = doc.OutputTransform.scale;
         // The margin keeps a scale that is 1 apart from rounding from producing the note; 0.873
         // shows as "87.3 %".
         if (scale < 0.9999)

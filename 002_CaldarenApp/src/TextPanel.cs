@@ -224,7 +224,7 @@ public sealed class TextPanel : StackPanel
                 Margin = new(0, 0, 3, 3),
                 ToolTip = name,
                 Background = name is "Valkoinen" or "Neon" or "Lasi" ? Brushes.SlateGray : Brushes.White,
-                Content = new Image { Source = TextRenderer.Render(sample, 3, box: false, backdrop: SampleBackdrop)?.Bitmap, Width = 44, Height = 28 },
+                Content = new Image { Source = TextRenderer.Render(sample, 3, print: false, backdrop: SampleBackdrop)?.Bitmap, Width = 44, Height = 28 },
             };
             button.Click += (_, _) => Edit(t =>
             {
@@ -449,7 +449,7 @@ public sealed class TextPanel : StackPanel
                 Margin = new(0, 0, 3, 3),
                 Background = Brushes.LightGray,
                 ToolTip = saved.Name + " (oma tyyli, poisto hiiren oikealla)",
-                Content = new Image { Source = TextRenderer.Render(sample, 3, box: false, backdrop: SampleBackdrop)?.Bitmap, Width = 44, Height = 28 },
+                Content = new Image { Source = TextRenderer.Render(sample, 3, print: false, backdrop: SampleBackdrop)?.Bitmap, Width = 44, Height = 28 },
             };
             MenuItem remove = new() { Header = $"Poista tyyli ”{saved.Name}”" };
             remove.Click += (_, _) =>

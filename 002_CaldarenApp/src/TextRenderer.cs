@@ -665,7 +665,7 @@ public static class TextRenderer
     /// The texture travels with the bitmap for its grain counts.</summary>
     private static (BitmapSource Bitmap, Texture Texture) Surface(FillKind kind, uint color)
     {
-        if (kind == FillKind.Geometric)
+        if (kind == FillKind.Hologram)
         {
             color = 0;
         }
@@ -697,7 +697,7 @@ public static class TextRenderer
     {
         switch (fill.Kind)
         {
-            case FillKind.Linear:
+            case FillKind.Gradient:
             {
                 double angle = fill.Angle * Math.PI / 180;
                 Vector axis = new(Math.Cos(angle), Math.Sin(angle));
@@ -741,9 +741,9 @@ public static class TextRenderer
                 ImageBrush image = new(surface) { ViewportUnits = BrushMappingMode.Absolute, Viewport = new Rect(at.X - (size.Width / 2), at.Y - (size.Height / 2), size.Width, size.Height), Stretch = Stretch.Fill, TileMode = fill.Mirror ? TileMode.FlipXY : TileMode.Tile, Transform = new RotateTransform(fill.ImageRotation, at.X, at.Y) };
                 return image;
             }
-            case FillKind.Islands:
-            case FillKind.Check:
-            case FillKind.Geometric:
+            case FillKind.Glitter:
+            case FillKind.Diamonds:
+            case FillKind.Hologram:
             {
                 (BitmapSource surface, Texture texture) = Surface(fill.Kind, fill.Color);
                 double cell = Math.Max(0.05, fill.Grain * sizeMm);
