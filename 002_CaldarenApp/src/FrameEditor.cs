@@ -321,7 +321,7 @@ public sealed class FrameEditor : StackPanel
             _ => Brushes.Firebrick,
         };
 
-        // An upscale is offered only below the Draft level, for images not already upscaled, and
+        // An upscale is offered only below the Good level, for images not already upscaled, and
         // never for passport-size frames. The target is 220 dpi.
         var factor = (level != ResolutionLevel.Good && !IsUpscaled(frame.Image!) && !isPassport)
             ? Upscaling.Suggest(frame.Image!.PixelWidth, frame.Image.PixelHeight, dpi, 220)
