@@ -8,6 +8,12 @@ public partial class App : Application
     /// <summary>Ohjelman virheloki; kaikki ikkunat ja taustatyöt kirjaavat samaan tiedostoon.</summary>
     public static ErrorLog Log { get; } = new ErrorLog(ErrorLog.DefaultPath, UpdateController.AppVersion);
 
+    /// <summary>
+    /// Both XAML files are in src/, so a StartupUri would resolve against the wrong folder; the
+    /// window is created here instead.
+    /// </summary>
+    private void OnStartup(object sender, StartupEventArgs e) => new MainWindow().Show();
+
     /// <summary>Avaa lokin kansion Resurssienhallinnassa lokitiedosto valittuna.</summary>
     public static void ShowLogInExplorer()
     {
