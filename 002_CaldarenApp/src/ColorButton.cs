@@ -49,6 +49,8 @@ public sealed class ColorButton : Button
         Content = _swatch;
         Padding = new Thickness(3);
 
+        // StaysOpen false closes the palette on any click outside it.
+        _popup = new Popup { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false };
         var grid = new UniformGrid { Columns = 8 };
         foreach (uint color in Palette)
         {
@@ -71,19 +73,13 @@ public sealed class ColorButton : Button
             };
             grid.Children.Add(choice);
         }
-        _popup = new Popup
+        _popup.Child = new Border
         {
-            PlacementTarget = this,
-            Placement = PlacementMode.Bottom,
-            StaysOpen = false,
-            Child = new Border
-            {
-                Background = Brushes.White,
-                BorderBrush = Brushes.Gray,
-                BorderThickness = new Thickness(1),
-                Padding = new Thickness(4),
-                Child = grid,
-            },
+            Background = Brushes.White,
+            BorderBrush = Brushes.Gray,
+            BorderThickness = new Thickness(1),
+            Padding = new Thickness(4),
+            Child = grid,
         };
         _popup.Closed += (_, _) => Closed?.Invoke();
         Click += (_, _) => _popup.IsOpen = true;
@@ -109,7 +105,8 @@ public sealed class ColorButton : Button
 
     private static SolidColorBrush Brush(uint argb)
     {
-        var brush = new SolidColorBrush(TextRenderer.ToColor(argb));
+        var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(
+            (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
         brush.Freeze();
         return brush;
     }
