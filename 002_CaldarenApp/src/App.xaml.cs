@@ -12,7 +12,11 @@ public partial class App : Application
     /// Both XAML files are in src/, so a StartupUri would resolve against the wrong folder; the
     /// window is created here instead.
     /// </summary>
-    private void OnStartup(object sender, StartupEventArgs e) => new MainWindow().Show();
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
 
     /// <summary>Avaa lokin kansion Resurssienhallinnassa lokitiedosto valittuna.</summary>
     public static void ShowLogInExplorer()
