@@ -138,23 +138,27 @@ public sealed class WorkFileTests : IDisposable
     }
 
     [Fact]
-    public void Template_EmptiesFramesIntoSlotsKeepsFixedOnes_AndNewWorkLocksThem()
+    public void Template_SavedEmptiesFramesIntoSlotsKeepsFixedOnes_AndNewWorkLocksThem()
     {
-        var work = Work("oma.jpg", "logo.jpg");
-        var (own, logo) = (work.Pages[0].Frames[0], work.Pages[0].Frames[1]);
+        var logo = Image("logo.png", "L");
+        var work = Work(Image("oma.jpg", "O"), logo);
+        var own = work.Pages[0].Frames[0];
         (own.QuarterTurns, own.Zoom, own.PanX, own.Crop) = (1, 2, 0.5, new ImageCrop(0.1, 0.1, 0.9, 0.9));
         own.Look = new ImageLook { Brightness = 0.3, Style = ArtStyle.Oil, BorderMm = 2 };
-        logo.Fixed = true;
+        work.Pages[0].Frames[1].Fixed = true;
         work.Pages[0].Frames.Add(new ProjectFrame { Fixed = true });
         work.Page = 1;
+        var path = Path.Combine(_dir, "pohja.arp");
 
-        var template = LayoutTemplate.FromWork(work);
+        var saved = WorkPackage.Save(path, LayoutTemplate.FromWork(work), null, default, LayoutTemplate.MimeType);
+        Assert.Equal(1, saved.Images);
+        Assert.NotNull(own.Image);
 
-        Assert.Equal("oma.jpg", own.Image);
+        var template = WorkPackage.Load(path, Path.Combine(_dir, "auki"));
         var f = template.Pages[0].Frames;
         Assert.Equal(((string?)null, true, 0, 1.0, 0.0, ImageCrop.Full), (f[0].Image, f[0].Slot, f[0].QuarterTurns, f[0].Zoom, f[0].PanX, f[0].Crop));
         Assert.Equal(new ImageLook { BorderMm = 2 }, f[0].Look);
-        Assert.Equal(("logo.jpg", true, false), (f[1].Image, f[1].Fixed, f[1].Slot));
+        Assert.Equal((true, false, "L"), (f[1].Fixed, f[1].Slot, File.ReadAllText(f[1].Image!)));
         Assert.Equal((false, true), (f[2].Fixed, f[2].Slot));
         Assert.Equal((0, 0), (template.Images.Count, template.Page));
 
