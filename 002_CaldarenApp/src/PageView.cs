@@ -577,7 +577,7 @@ public sealed class PageView : FrameworkElement
             4 or 6 => Drag.TextStretchY,
             5 or 7 => Drag.TextStretchX,
             >= 0 and < 4 => Drag.TextSize,
-            _ when own && item.ActiveFill(_selectedLetter).Kind == FillKind.Picture => Drag.TextCover,
+            _ when own && item.ActiveFill(_selectedLetter).Kind == FillKind.Image => Drag.TextCover,
             _ => Drag.TextMove
         };
         _textHandle = handle;
@@ -680,7 +680,7 @@ public sealed class PageView : FrameworkElement
         var idx = ReferenceEquals(item, _selectedText) && item.OwnFill(_selectedLetter) is not null
             ? _selectedLetter : -1;
         var fill = item.ActiveFill(idx);
-        if (fill.Kind != FillKind.Picture) return false;
+        if (fill.Kind != FillKind.Image) return false;
         SelectedText = item;
         item.SetActiveFill(idx, fill with
         {
@@ -803,7 +803,7 @@ public sealed class PageView : FrameworkElement
         {
             dc.DrawRectangle(null, new Pen(accent, ReferenceEquals(f, _selected) ? 2.5 : 1.5), ToScreen(_document.OutputRect(f)));
         }
-        var box = ToScreen(ArrangeTools.Bounds(frames.Select(_document.OutputRect).ToList()));
+        var box = ToScreen(RectMm.Union(frames.Select(_document.OutputRect).ToList()));
         dc.DrawRectangle(null, new Pen(accent, 1) { DashStyle = DashStyles.Dash }, Rect.Inflate(box, 4, 4));
         var readout = Text($"{frames.Count} kuvaa valittu", 12, Brushes.White);
         var bx = Math.Clamp(box.X + (box.Width - readout.Width - 12) / 2, Ruler, Math.Max(Ruler, ActualWidth - readout.Width - 12));
@@ -1219,7 +1219,7 @@ public sealed class PageView : FrameworkElement
                 {
                     var others = OtherRects();
                     (moved, var gx, var gy) = Snapping.Snap(moved, others,
-                        _document.PageWidth, _document.PageHeight, 6 / _scale, _document.Printable);
+                        _document.PageWidth, _document.PageHeight, 6 / _scale, _document.Printable, equalSpacing: true);
                     _guideX = gx; _guideY = gy;
                 }
                 // The leading frame decides where the group goes; the rest of the
