@@ -21,6 +21,8 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         // leaves index -1; neither may change the document.
         if (_updating || BleedBox.SelectedIndex < 0) return;
         _document.BleedMm = BleedChoices[BleedBox.SelectedIndex];
+        // Bleed is a sheet setting like the others, so every sheet takes it (PageSet.SyncSettings).
+        _pages.SyncSettings();
         View.InvalidateVisual();
         ShowWarnings();
     }

@@ -430,7 +430,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         {
             // Invalid or unchanged input restores the value captured when the panel was built, and
             // the layout is not rebuilt.
-            if (change(box.Text) is not { } template || template.Equals(_document.Template))
+            if (box.Text == value || change(box.Text) is not { } template || template.Equals(_document.Template))
             { box.Text = value; return; }
             _document.Template = template;
             _document.RotateCells = false;
