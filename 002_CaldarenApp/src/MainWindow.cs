@@ -281,6 +281,9 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         top.Items.Add(new System.Windows.Controls.Separator());
         top.Items.Add(Entry("Sama leveys", () => MatchGroupSize(SameSize.Width)));
         top.Items.Add(Entry("Sama korkeus", () => MatchGroupSize(SameSize.Height)));
+        // Entry does not redraw, and these rows move frames: Click bubbles up here from every row,
+        // so the sheet and the panel show the new places, as the right-click menu's rows do.
+        top.Click += (_, _) => RefreshFrame();
         _menuRefresh.Add(() =>
         {
             // Children and parent are disabled together. All of them need a free layout and at

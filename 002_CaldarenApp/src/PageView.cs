@@ -1215,7 +1215,7 @@ public sealed class PageView : FrameworkElement
             case Drag.Move:
                 var moved = _startRect.Offset(dx, dy);
                 _guideX = _guideY = null;
-                if (SnapEnabled && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+                if (SnapEnabled && (Keyboard.Modifiers & ModifierKeys.Alt) == 0)
                 {
                     var others = OtherRects();
                     (moved, var gx, var gy) = Snapping.Snap(moved, others,
@@ -1241,7 +1241,7 @@ public sealed class PageView : FrameworkElement
                 if (!keepAspect && _selected.Image is not null) _selected.Fit = FitMode.Stretch;
                 var dragged = Resize(_startRect, _corner, dx, dy, keepAspect);
                 _guideX = _guideY = null;
-                if (SnapEnabled && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+                if (SnapEnabled && (Keyboard.Modifiers & ModifierKeys.Alt) == 0)
                     dragged = SnapResize(dragged, keepAspect);
                 _selected.Rect = dragged;
                 break;
