@@ -57,6 +57,6 @@ public static class UpdateChecker
             throw new InvalidDataException("Päivitystieto on vioittunut.");
 
         if (offered <= Version.Parse(currentVersion)) return null;
-        return new UpdateInfo(version, address, file.Notes, file.Sha256);
+        return new UpdateInfo(version, address, file.Notes, file.Sha256 is not null, file.Sha256);
     }
 }
