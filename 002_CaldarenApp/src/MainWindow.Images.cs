@@ -26,26 +26,7 @@ public partial class MainWindow
             return [];
         }
 
-        ImageLoader.Result result;
-        bool cancelled;
-        using (CancellationTokenSource cancel = _loading = new CancellationTokenSource())
-        {
-            SetBusy(true);
-            try
-            {
-                // LoadAsync runs its continuations on this thread, so the progress can go straight
-                // to the status line.
-                result = await ImageLoader.LoadAsync(files, _knownAssets,
-                    (done, total) => SetStatus($"Luetaan kuvia … {done} / {total} (Esc keskeyttää)", false),
-                    cancel.Token);
-                cancelled = cancel.IsCancellationRequested;
-            }
-            finally
-            {
-                _loading = null;
-                SetBusy(false);
-            }
-        }
+        (ImageLoader.Result result, bool cancelled) = await LoadImagesAsync(files);
 
         List<ImageAsset> loaded = ImageOrdering.Sort(result.Assets,
             a => new ImageSortInfo(a.Path, a.Taken, a.Modified, a.PixelWidth, a.PixelHeight),
@@ -64,10 +45,8 @@ public partial class MainWindow
 
         if (result.Failed.Count > 0)
         {
-            string names = string.Join("\n", result.Failed.Take(6).Select(name => "• " + name));
-            string more = result.Failed.Count > 6 ? $"\n…ja {result.Failed.Count - 6} muuta" : "";
             MessageBox.Show(this,
-                $"{(result.Failed.Count == 1 ? "Yhtä tiedostoa" : $"{result.Failed.Count} tiedostoa")} ei voitu lukea kuvana:\n\n{names}{more}",
+                $"{(result.Failed.Count == 1 ? "Yhtä tiedostoa" : $"{result.Failed.Count} tiedostoa")} ei voitu lukea kuvana:\n\n{Listed(result.Failed)}",
                 "Caldaren", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         if (cancelled)
@@ -82,6 +61,35 @@ public partial class MainWindow
         }
         return loaded;
     }
+
+    /// <summary>
+    /// Reads image files with the progress in the status line. While it runs, _loading blocks undo
+    /// capture, autosave and other long jobs, and Esc cancels it; files not read by then are left out.
+    /// </summary>
+    private async Task<(ImageLoader.Result Result, bool Cancelled)> LoadImagesAsync(IEnumerable<string> files)
+    {
+        using CancellationTokenSource cancel = _loading = new CancellationTokenSource();
+        SetBusy(true);
+        try
+        {
+            // LoadAsync runs its continuations on this thread, so the progress can go straight
+            // to the status line.
+            ImageLoader.Result result = await ImageLoader.LoadAsync(files, _knownAssets,
+                (done, total) => SetStatus($"Luetaan kuvia … {done} / {total} (Esc keskeyttää)", false),
+                cancel.Token);
+            return (result, cancel.IsCancellationRequested);
+        }
+        finally
+        {
+            _loading = null;
+            SetBusy(false);
+        }
+    }
+
+    /// <summary>At most six names, one a line, as ConfirmResolution lists them: nine give six and "…ja 3 muuta".</summary>
+    private static string Listed(IReadOnlyList<string> names) =>
+        string.Join("\n", names.Take(6).Select(name => "• " + name))
+        + (names.Count > 6 ? $"\n…ja {names.Count - 6} muuta" : "");
 
     /// <summary>
     /// Sijoittaa kuvat arkille: pudotettuun ruutuun tai pudotuskohtaan, pohjan tyhjiin kuvapaikkoihin
