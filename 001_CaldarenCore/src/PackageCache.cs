@@ -15,7 +15,7 @@ public sealed class PackageCache : IDisposable
 {
     public static readonly TimeSpan OrphanAge = TimeSpan.FromDays(14);
     const string LockName = "kaytossa.lock";
-    const string SessionPrefix = "istunto-";
+    internal const string SessionPrefix = "istunto-";
 
     readonly FileStream _lock;
     int _next;
@@ -33,18 +33,25 @@ public sealed class PackageCache : IDisposable
     /// </summary>
     public static PackageCache CreateSession(string root)
     {
+        var (folder, lockStream) = NewSession(root);
+        return new PackageCache(folder, lockStream);
+    }
+
+    /// <summary>A new session folder under root with its lock held; RecoveryStore claims its sessions the same way.</summary>
+    internal static (string Folder, FileStream Lock) NewSession(string root)
+    {
         for (var n = 0; ; n++)
         {
             var candidate = Path.Combine(root, $"{SessionPrefix}{DateTime.Now:yyyyMMdd-HHmmss}-{Environment.ProcessId}-{n}");
             if (!Directory.Exists(candidate))
             {
                 Directory.CreateDirectory(candidate);
-                return new PackageCache(candidate, OpenLock(candidate));
+                return (candidate, OpenLock(candidate));
             }
         }
     }
 
-    static FileStream OpenLock(string folder) => new(Path.Combine(folder, LockName),
+    internal static FileStream OpenLock(string folder) => new(Path.Combine(folder, LockName),
         FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose);
 
     public string NewFolder()

@@ -12,8 +12,6 @@ namespace Caldaren.Core;
 /// </summary>
 public sealed class RecoveryStore : IDisposable
 {
-    private const string LockName = "kaytossa.lock";
-    private const string SessionPrefix = "istunto-";
     private const string ProjectName = "tyo" + ProjectFile.Extension;
     private const string OriginalName = "alkuperainen.json";
 
@@ -35,19 +33,9 @@ public sealed class RecoveryStore : IDisposable
     /// </summary>
     public static RecoveryStore CreateSession(string root)
     {
-        for (var n = 0; ; n++)
-        {
-            var candidate = Path.Combine(root, $"{SessionPrefix}{DateTime.Now:yyyyMMdd-HHmmss}-{Environment.ProcessId}-{n}");
-            if (!Directory.Exists(candidate))
-            {
-                Directory.CreateDirectory(candidate);
-                return new RecoveryStore(candidate, OpenLock(candidate), null);
-            }
-        }
+        var (folder, lockStream) = PackageCache.NewSession(root);
+        return new RecoveryStore(folder, lockStream, null);
     }
-
-    private static FileStream OpenLock(string folder) => new(Path.Combine(folder, LockName),
-        FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose);
 
     /// <summary>
     /// Claims the copies left by sessions that no longer hold their lock, newest first. The
@@ -57,13 +45,13 @@ public sealed class RecoveryStore : IDisposable
     {
         var claimed = new List<RecoveryStore>();
         if (!Directory.Exists(root)) return claimed;
-        foreach (var folder in Directory.EnumerateDirectories(root, $"{SessionPrefix}*"))
+        foreach (var folder in Directory.EnumerateDirectories(root, $"{PackageCache.SessionPrefix}*"))
         {
             FileStream? lockStream = null;
             try
             {
                 // Opening a lock that a running window holds fails, so its copy is left alone.
-                lockStream = OpenLock(folder);
+                lockStream = PackageCache.OpenLock(folder);
                 var original = Path.Combine(folder, OriginalName);
                 var store = new RecoveryStore(folder, lockStream,
                     File.Exists(original) ? JsonSerializer.Deserialize<string?>(File.ReadAllText(original)) : null);
