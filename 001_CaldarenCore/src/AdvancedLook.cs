@@ -144,17 +144,14 @@ public sealed record AdvancedLook
     {
         CurveMaster = (CurveMaster ?? new()).Sanitized(), CurveRed = (CurveRed ?? new()).Sanitized(),
         CurveGreen = (CurveGreen ?? new()).Sanitized(), CurveBlue = (CurveBlue ?? new()).Sanitized(),
-        LevelsBlack = Clean(LevelsBlack, 0, 0.9, 0), LevelsWhite = Clean(LevelsWhite, 0.1, 1, 1),
-        Gamma = Clean(Gamma, 0.2, 3, 1),
-        Temperature = Clean(Temperature, -1, 1, 0), Tint = Clean(Tint, -1, 1, 0),
-        Shadows = Clean(Shadows, -1, 1, 0), Highlights = Clean(Highlights, -1, 1, 0),
+        LevelsBlack = ImageLook.Clean(LevelsBlack, 0, 0.9, 0), LevelsWhite = ImageLook.Clean(LevelsWhite, 0.1, 1, 1),
+        Gamma = ImageLook.Clean(Gamma, 0.2, 3, 1),
+        Temperature = ImageLook.Clean(Temperature, -1, 1, 0), Tint = ImageLook.Clean(Tint, -1, 1, 0),
+        Shadows = ImageLook.Clean(Shadows, -1, 1, 0), Highlights = ImageLook.Clean(Highlights, -1, 1, 0),
         // An array of another length comes from a damaged file: its values cannot be matched to bands.
-        Hsl = Hsl is { Length: 24 } ? Hsl.Select(v => Clean(v, -1, 1, 0)).ToArray() : new double[24],
-        Vignette = Clean(Vignette, -1, 1, 0), Grain = Clean(Grain, 0, 1, 0),
+        Hsl = Hsl is { Length: 24 } ? Hsl.Select(v => ImageLook.Clean(v, -1, 1, 0)).ToArray() : new double[24],
+        Vignette = ImageLook.Clean(Vignette, -1, 1, 0), Grain = ImageLook.Clean(Grain, 0, 1, 0),
     };
-
-    private static double Clean(double value, double min, double max, double fallback)
-        => double.IsFinite(value) ? Math.Clamp(value, min, max) : fallback;
 
     public bool Equals(AdvancedLook? other) => other is not null
         && CurveMaster == other.CurveMaster && CurveRed == other.CurveRed

@@ -79,7 +79,7 @@ public sealed record ImageLook
     };
 
     /// <summary>Clamps a value into range; a non-finite value falls back to the default.</summary>
-    private static double Clean(double value, double min, double max, double fallback)
+    internal static double Clean(double value, double min, double max, double fallback)
     {
         // Math.Clamp passes NaN straight through, so non-finite input takes the fallback instead
         // of being clamped.
