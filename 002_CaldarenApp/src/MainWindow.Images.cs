@@ -460,17 +460,13 @@ public partial class MainWindow
             : "Tyhjä ruutu";
         FramePanel.Show(frame);
         // The look panel is for pictures and the shape panel for shapes; an empty cell shows
-        // neither.
+        // neither. ShapePanel.Show hides the panel itself for a frame without a shape.
         _lookPanel.Visibility = frame.Image is not null ? Visibility.Visible : Visibility.Collapsed;
-        _shapePanel.Visibility = frame.Shape is not null ? Visibility.Visible : Visibility.Collapsed;
         if (frame.Image is not null)
         {
             _lookPanel.Show(frame);
         }
-        if (frame.Shape is not null)
-        {
-            _shapePanel.Show(frame);
-        }
+        _shapePanel.Show(frame);
     }
 
     /// <summary>Piirtää arkin uudelleen ja päivittää paneelin ja tilarivin varoitukset muutoksen jälkeen.</summary>
