@@ -60,7 +60,7 @@ public sealed class ColorButton : Button
                 Height = 22,
                 Margin = new Thickness(1),
                 Padding = new Thickness(0),
-                Background = Brush(color),
+                Background = PageRenderer.Frozen(color),
                 BorderBrush = Brushes.Gray,
                 ToolTip = $"#{color & 0xFFFFFF:X6}",
                 Focusable = false,
@@ -98,16 +98,8 @@ public sealed class ColorButton : Button
 
     private void Show()
     {
-        _swatch.Background = Brush(_color);
+        _swatch.Background = PageRenderer.Frozen(_color);
         // The low 24 bits name the colour; alpha is left out as in the background text.
         ToolTip = $"Valitse väri (nyt #{_color & 0xFFFFFF:X6})";
-    }
-
-    private static SolidColorBrush Brush(uint argb)
-    {
-        var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(
-            (byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
-        brush.Freeze();
-        return brush;
     }
 }

@@ -146,7 +146,7 @@ public static class PageRenderer
         }
     }
 
-    private static SolidColorBrush Frozen(uint argb)
+    internal static SolidColorBrush Frozen(uint argb)
     {
         var b = new SolidColorBrush(TextRenderer.ToColor(argb));
         b.Freeze();
