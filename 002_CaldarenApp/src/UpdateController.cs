@@ -183,17 +183,9 @@ public sealed partial class UpdateController
                 }
                 return;
             }
-            var answer = MessageBox.Show(_host.Owner,
+            if (!Accept(update,
                 $"Caldaren {update.Version} on ladattu. Sinulla on versio {AppVersion}." + (update.Notes is null ? "" : "\n\n" + update.Notes)
-                + "\n\nKyllä = asenna nyt (Caldaren suljetaan)\nEi = muistuta myöhemmin\nPeruuta = ohita tämä versio",
-                "Caldaren-päivitys", MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
-            if (answer == MessageBoxResult.Cancel)
-            {
-                _host.Settings.SkippedUpdate = update.Version;
-                _host.SaveSettingsQuietly();
-                return;
-            }
-            if (answer != MessageBoxResult.Yes)
+                + "\n\nKyllä = asenna nyt (Caldaren suljetaan)\nEi = muistuta myöhemmin\nPeruuta = ohita tämä versio"))
             {
                 return;
             }
@@ -235,9 +227,10 @@ public sealed partial class UpdateController
             + "\nEi = muistuta myöhemmin\nPeruuta = ohita tämä versio";
     }
 
-    private void Show(UpdateInfo update)
+    /// <summary>Asks about the update; true for Yes.</summary>
+    private bool Accept(UpdateInfo update, string text)
     {
-        var answer = MessageBox.Show(_host.Owner, UpdateText(update), "Caldaren-päivitys",
+        var answer = MessageBox.Show(_host.Owner, text, "Caldaren-päivitys",
             MessageBoxButton.YesNoCancel, MessageBoxImage.Information);
         // Cancel means skip this version; No returns without storing anything, so the update is
         // offered again later.
@@ -245,9 +238,13 @@ public sealed partial class UpdateController
         {
             _host.Settings.SkippedUpdate = update.Version;
             _host.SaveSettingsQuietly();
-            return;
         }
-        if (answer != MessageBoxResult.Yes)
+        return answer == MessageBoxResult.Yes;
+    }
+
+    private void Show(UpdateInfo update)
+    {
+        if (!Accept(update, UpdateText(update)))
         {
             return;
         }
