@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 
 namespace Caldaren.Core.Tests;
 
@@ -9,8 +7,7 @@ namespace Caldaren.Core.Tests;
 public sealed class AiModelTests : IDisposable
 {
     static readonly string Models = Path.Combine(AppContext.BaseDirectory, "models");
-    readonly HttpListener _listener = new();
-    readonly Dictionary<string, byte[]> _files = [];
+    readonly FileServer _server = new();
     readonly HttpClient _http = new();
     readonly string _folder = Path.Combine(Path.GetTempPath(), "caldaren-mallit-" + Guid.NewGuid().ToString("N"));
     readonly string? _oldUrl = Environment.GetEnvironmentVariable("CALDAREN_MODEL_URL");
@@ -18,37 +15,17 @@ public sealed class AiModelTests : IDisposable
 
     public AiModelTests()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        string root = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
-        _listener.Prefixes.Add(root);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                if (_files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
-                {
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body);
-                }
-                else context.Response.StatusCode = 404;
-                context.Response.Close();
-            }
-        });
         foreach (string file in Directory.GetFiles(Models))
-            _files["/mallit/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+            _server.Files["/mallit/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
         // A base address without the closing slash, as a user might set it.
-        Environment.SetEnvironmentVariable("CALDAREN_MODEL_URL", root + "mallit");
+        Environment.SetEnvironmentVariable("CALDAREN_MODEL_URL", _server.Root + "mallit");
         _store = new ModelStore(_folder);
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("CALDAREN_MODEL_URL", _oldUrl);
-        _listener.Close();
+        _server.Dispose();
         _http.Dispose();
         if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
     }
@@ -90,7 +67,7 @@ public sealed class AiModelTests : IDisposable
     public async Task ChecksumMismatchIsRefused()
     {
         // The server's checksum belongs to another file: nothing is installed and no temporary file stays.
-        _files["/mallit/realesrgan-x4plus.onnx.sha256"] = _files["/mallit/isnet-general-use.onnx.sha256"];
+        _server.Files["/mallit/realesrgan-x4plus.onnx.sha256"] = _server.Files["/mallit/isnet-general-use.onnx.sha256"];
         await Assert.ThrowsAsync<InvalidDataException>(() => _store.DownloadAsync(_http, AiModels.Upscaler, new Recorder(), default));
         Assert.Empty(Directory.GetFiles(_folder));
 

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -11,36 +9,13 @@ public sealed class UpdateTests : IDisposable
 {
     static readonly byte[] Installer = Encoding.ASCII.GetBytes("asennusohjelma");
     readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    readonly HttpListener _listener = new();
-    readonly Dictionary<string, byte[]> _files = [];
+    readonly FileServer _server = new();
     readonly HttpClient _http = new();
     readonly string _folder = Path.Combine(Path.GetTempPath(), "caldaren-paivitys-" + Guid.NewGuid().ToString("N"));
-    readonly string _root;
-
-    public UpdateTests()
-    {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        _root = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
-        _listener.Prefixes.Add(_root);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                var context = await _listener.GetContextAsync();
-                if (_files.TryGetValue(context.Request.Url!.AbsolutePath, out var body))
-                    await context.Response.OutputStream.WriteAsync(body);
-                else context.Response.StatusCode = 404;
-                context.Response.Close();
-            }
-        });
-    }
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         _http.Dispose();
         _key.Dispose();
         if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
@@ -51,16 +26,16 @@ public sealed class UpdateTests : IDisposable
     /// <summary>Serves a version.json signed by <paramref name="signer"/> as the format describes.</summary>
     void Publish(string version, byte[] installer, ECDsa signer, Func<string, string>? change = null)
     {
-        var download = _root + "Caldaren-" + version + ".exe";
+        var download = _server.Root + "Caldaren-" + version + ".exe";
         var sha256 = Convert.ToHexString(SHA256.HashData(installer));
         var signed = Encoding.UTF8.GetBytes(version + "\n" + download + "\n" + sha256 + "\nKorjauksia");
         var signature = Convert.ToBase64String(signer.SignData(signed, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
         var json = JsonSerializer.Serialize(new { version, download, sha256, notes = "Korjauksia", signature });
-        _files["/version.json"] = Encoding.UTF8.GetBytes(change?.Invoke(json) ?? json);
-        _files["/Caldaren-" + version + ".exe"] = Installer;
+        _server.Files["/version.json"] = Encoding.UTF8.GetBytes(change?.Invoke(json) ?? json);
+        _server.Files["/Caldaren-" + version + ".exe"] = Installer;
     }
 
-    Task<UpdateInfo?> Check() => UpdateChecker.CheckAsync(_http, _root + "version.json", "1.0.0", default, PublicKey);
+    Task<UpdateInfo?> Check() => UpdateChecker.CheckAsync(_http, _server.Root + "version.json", "1.0.0", default, PublicKey);
 
     [Fact]
     public async Task NewerSignedVersionIsOfferedAndItsInstallerDownloaded()
