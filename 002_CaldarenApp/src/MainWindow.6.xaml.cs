@@ -397,7 +397,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     /// <summary>
     /// Accepts 1 to 20 inclusive. "0", "21" and non-numbers give null.
     /// </summary>
-    private static int? ParseCount(string text)
+    internal static int? ParseCount(string text)
         => int.TryParse(text, out int n) && n >= 1 && n <= 20 ? n : null;
 
     /// <summary>One length field in the current unit.</summary>
