@@ -13,8 +13,9 @@ public sealed record ToneCurve
 
     public IReadOnlyList<CurvePoint> Points { get; init; } = Straight;
 
-    /// <summary>True when every point lies on the diagonal, so the curve maps each tone to itself.</summary>
-    public bool IsStraight => Points.All(p => p.X == p.Y);
+    /// <summary>True when every point lies on the diagonal and the points reach both ends, so the
+    /// curve maps each tone to itself; short of an end, Evaluate holds the tones beyond it flat.</summary>
+    public bool IsStraight => Points.All(p => p.X == p.Y) && Points.Any(p => p.X == 0) && Points.Any(p => p.X == 1);
 
     public bool Equals(ToneCurve? other) => other is not null && Points.SequenceEqual(other.Points);
 

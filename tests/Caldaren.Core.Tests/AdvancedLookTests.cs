@@ -44,6 +44,10 @@ public class AdvancedLookTests
         Assert.Equal(128, pixels[4]);               // blue of the same pixel unchanged
         var inverted = Apply(new AdvancedLook { CurveMaster = new ToneCurve { Points = [new(0, 1), new(1, 0)] } });
         Assert.Equal(255 - 40, inverted[0]);
+        // On the diagonal but short of x = 0, the curve is flat below its first point, as drawn.
+        var lifted = Apply(new AdvancedLook { CurveMaster = new ToneCurve { Points = [new(0.5, 0.5), new(1, 1)] } });
+        Assert.InRange(lifted[0], 127, 128);
+        Assert.Equal(Strip(), Apply(new AdvancedLook { CurveMaster = new ToneCurve { Points = [new(0, 0), new(0.5, 0.5), new(1, 1)] } }));
     }
 
     [Fact]

@@ -117,4 +117,21 @@ public sealed class PrintTests
         Assert.False(new ImageExportOptions(Dpi: 1115).Fits(210, 297));
         Assert.False(new ImageExportOptions().Fits(0, 297));
     }
+
+    [Fact]
+    public void PageRange_ParsesPagesDropsRepeats_AndRejectsABadPage()
+    {
+        Assert.Equal([0, 1, 2, 4, 7, 8], PageRange.Parse("1-3, 5, 8-", 9));
+        Assert.Equal([0, 1, 2], PageRange.Parse("1-3, 2", 9));
+        Assert.All(["", "0", "3-1", "10"], text => Assert.Null(PageRange.Parse(text, 9)));
+    }
+
+    [Fact]
+    public void PdfOptions_SanitizedPicksAnOfferedResolution_AndTheEstimateGrowsWithIt()
+    {
+        var options = new PdfOptions { Dpi = 175, JpegQuality = 5 }.Sanitized();
+        Assert.Equal((150, 30), (options.Dpi, options.JpegQuality));
+        Assert.Equal(100, new PdfOptions { JpegQuality = 250 }.Sanitized().JpegQuality);
+        Assert.True(new PdfOptions { Dpi = 300 }.EstimateBytes(210, 297, 1) > new PdfOptions { Dpi = 150 }.EstimateBytes(210, 297, 1));
+    }
 }

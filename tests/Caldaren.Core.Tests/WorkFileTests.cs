@@ -138,6 +138,19 @@ public sealed class WorkFileTests : IDisposable
     }
 
     [Fact]
+    public void Find_PicksTheCopyWhoseFoldersMatchTheOriginalTheFurthest()
+    {
+        Image("varmuus/muut/kuva.jpg", "A");
+        var match = Image("varmuus/häät/2025/kuva.jpg", "B");
+        var missing = Path.Combine("C:", "kuvat", "häät", "2025", "kuva.jpg");
+        var nowhere = Path.Combine("C:", "kuvat", "poissa.jpg");
+
+        var found = ProjectImages.Find([missing, nowhere], _dir);
+
+        Assert.Equal(new Dictionary<string, string> { [missing] = match }, found);
+    }
+
+    [Fact]
     public void Template_SavedEmptiesFramesIntoSlotsKeepsFixedOnes_AndNewWorkLocksThem()
     {
         var logo = Image("logo.png", "L");
