@@ -51,12 +51,13 @@ public static class PassportPhoto
         // Image units per printed mm.
         double scale = head / TargetHeadMm;
         // If the frame at that scale won't fit, the largest frame that does is used, and the head
-        // then measures over 34 mm. This also keeps the clamps below from getting a negative upper
-        // bound.
+        // then measures over 34 mm. The frame is then capped at the image, as WidthMm × scale may
+        // round a hair above it; that keeps the clamps below from getting a negative upper bound.
         if (WidthMm * scale > imageWidth || HeightMm * scale > imageHeight)
             scale = Math.Min(imageWidth / WidthMm, imageHeight / HeightMm);
 
-        double width = WidthMm * scale, height = HeightMm * scale;
+        double width = Math.Min(WidthMm * scale, imageWidth),
+            height = Math.Min(HeightMm * scale, imageHeight);
         // When not shrunk, head/scale is 34, so the 13 mm of white splits into 5 mm above and 8 mm
         // below.
         double slack = (HeightMm - head / scale) * 5 / 13;      // keep the top/bottom ratio

@@ -119,5 +119,13 @@ public sealed class AiModelTests : IDisposable
         Assert.True(fit.AllOk);
         Assert.InRange((fit.Crop.Left + fit.Crop.Right) / 2 * 800, 395, 405);
         Assert.True(fit.Crop.Top * 1000 < 300 && fit.Crop.Bottom * 1000 > 420);
+
+        // A head too tall for a 300 × 391 image: the frame is shrunk to the image's full height,
+        // where 47 × (391 / 47) rounds a hair above 391.
+        Face large = new(0, 0, 300, 391, 1,
+            [new(120, 160), new(180, 160), new(150, 200), new(130, 250), new(170, 250)]);
+        PassportFit shrunk = PassportPhoto.Fit(large, 300, 391);
+        Assert.False(shrunk.HeadOk);
+        Assert.Equal((0, 1), (shrunk.Crop.Top, shrunk.Crop.Bottom));
     }
 }
