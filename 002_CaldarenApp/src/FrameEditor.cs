@@ -257,8 +257,8 @@ public sealed class FrameEditor : StackPanel
         foreach (var label in _units) label.Text = Units.Suffix(unit);
         foreach (var box in new[] { _x, _y, _w, _h })
         {
-            box.IsReadOnly = !page.IsFree;
-            box.Background = page.IsFree ? Brushes.White : ReadOnlyBackground;
+            box.IsReadOnly = !page.IsFree || frame.Locked;
+            box.Background = box.IsReadOnly ? ReadOnlyBackground : Brushes.White;
         }
         var hasImage = frame.Image != null;
         _aspect.Visibility = page.IsFree ? Visibility.Visible : Visibility.Collapsed;

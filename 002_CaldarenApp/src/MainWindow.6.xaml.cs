@@ -478,6 +478,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         if (created == null) return;
         int existing = _userTemplates.FindIndex(t =>
             t.Name.Equals(created.Name, StringComparison.CurrentCultureIgnoreCase));
+        var replaced = existing >= 0 ? _userTemplates[existing] : null;
         if (existing >= 0)
         {
             if (MessageBox.Show(this, $"Korvataanko pohja ”{created.Name}”?", "Caldaren",
@@ -486,8 +487,14 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             _userTemplates[existing] = created;
         }
         else _userTemplates.Add(created);
-        // If saving fails, the document keeps its current template.
-        if (!TrySaveTemplates()) return;
+        // If saving fails, the document keeps its current template, and the list gets back the
+        // template it had, so it still matches the file.
+        if (!TrySaveTemplates())
+        {
+            if (replaced != null) _userTemplates[existing] = replaced;
+            else _userTemplates.Remove(created);
+            return;
+        }
         _document.Template = created;
         _document.RotateCells = false;
         View.ClearSelection();
@@ -502,8 +509,10 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         if (TemplateList.SelectedItem is not Template t || !_userTemplates.Contains(t)) return;
         if (MessageBox.Show(this, $"Poistetaanko pohja ”{t.Name}” pysyvästi?", "Caldaren",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        _userTemplates.Remove(t);
-        if (!TrySaveTemplates()) return;
+        int index = _userTemplates.IndexOf(t);
+        _userTemplates.RemoveAt(index);
+        // If saving fails, the template goes back, so the list still matches the file.
+        if (!TrySaveTemplates()) { _userTemplates.Insert(index, t); return; }
         RefreshTemplateList(Caldaren.Core.Template.BuiltIn[0]);
         // RefreshTemplateList selects with events suppressed. Clearing and reselecting raises
         // Template_Changed, so the document leaves the deleted template.

@@ -174,7 +174,7 @@ public sealed class PageDocument
             (frame.FlipH, frame.FlipV) = (frame.FlipV, frame.FlipH);
         }
 
-        if (IsFree)
+        if (IsFree && turns % 2 == 1)
         {
             // Kääntyy paikallaan: leveys ja korkeus vaihtuvat keskustan säilyttäen.
             var rect = frame.Rect;

@@ -39,7 +39,7 @@ public static class PageRenderer
         // Otherwise its image stays clipped to the frame itself.
         bool Bleeds(Frame r) => bleed > 0
             && (r.Fit == FitMode.Fill || r.Fit == FitMode.Stretch)
-            && r.Look.CornerMm <= 0 && r.Look.BorderMm <= 0 && !r.Look.HasMat;
+            && LookOf(r) is { CornerMm: <= 0, BorderMm: <= 0, HasMat: false };
         // The box grows by the bleed on every side. A 100 × 50 mm frame with 3 mm bleed at 10 mm,
         // 10 mm becomes 106 × 56 mm at 7 mm, 7 mm.
         RectMm ImageBox(Frame f)

@@ -841,7 +841,7 @@ public sealed class PageView : FrameworkElement
         // The readout sits below the frame, or above it when there is no room, always kept clear
         // of the rulers.
         var x = Math.Clamp(box.X + (box.Width - w) / 2, Ruler, Math.Max(Ruler, ActualWidth - w));
-        var y = box.Bottom + 8 + h < ActualHeight ? box.Bottom + 8 : box.Bottom - h - 8;
+        var y = box.Bottom + 8 + h < ActualHeight ? box.Bottom + 8 : box.Top - h - 8;
         y = Math.Clamp(y, Ruler, Math.Max(Ruler, ActualHeight - h));
         dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(225, 30, 40, 55)), null,
             new Rect(x, y, w, h), 4, 4);
@@ -945,7 +945,8 @@ public sealed class PageView : FrameworkElement
     private int HitCorner(Point p)
     {
         // Corner knobs exist only for a single, unlocked frame on a free sheet.
-        if (!_document.IsFree || _selected is null || _selected.Locked || _also.Count > 0) return -1;
+        if (!_document.IsFree || _selected is null || _selected.Locked || _also.Count > 0
+            || !_document.Frames.Contains(_selected)) return -1;
         return Array.FindIndex(Corners(ToScreen(_document.OutputRect(_selected))), c =>
             Math.Abs(c.X - p.X) <= HandleSize && Math.Abs(c.Y - p.Y) <= HandleSize);
     }

@@ -43,10 +43,21 @@ public static class PrintJob
             // The print server, the queue and the writer are created on the print thread, not on the
             // UI thread; they are released when the job has ended.
             var server = new LocalPrintServer();
-            var queue = server.GetPrintQueue(printerName);
-            queue.CurrentJobSettings.Description = jobName;
-            return (PrintQueue.CreateXpsDocumentWriter(queue),
-                    (Action)(() => { queue.Dispose(); server.Dispose(); }));
+            PrintQueue? queue = null;
+            try
+            {
+                queue = server.GetPrintQueue(printerName);
+                queue.CurrentJobSettings.Description = jobName;
+                return (PrintQueue.CreateXpsDocumentWriter(queue),
+                        (Action)(() => { queue.Dispose(); server.Dispose(); }));
+            }
+            catch
+            {
+                // No release action comes back, so what was opened is released here.
+                queue?.Dispose();
+                server.Dispose();
+                throw;
+            }
         }, ticket, pageCount, pageSize, createPage, progress, ct);
     }
 

@@ -40,7 +40,7 @@ public sealed class PrinterService
 
     public PrinterService(string name)
     {
-        var server = new LocalPrintServer();
+        using var server = new LocalPrintServer();
         this._queue = server.GetPrintQueue(name);
         // The per-user ticket is preferred, with the queue default used when there is none.
         // Prepare merges onto this ticket, and ShowDriverDialog replaces it.

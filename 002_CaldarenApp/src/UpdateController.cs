@@ -8,13 +8,14 @@ namespace Caldaren.App;
 public sealed partial class UpdateController
 {
     private IUpdateHost _host;
+    // Declared before the clients: static fields are set in textual order, and CreateHttp reads it.
+    public static readonly string AppVersion = typeof(UpdateController).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
     /// <summary>
     /// Checks give up after 15 seconds, while downloads get no timeout because large files may take
     /// arbitrarily long.
     /// </summary>
     private static readonly HttpClient CheckHttp = CreateHttp(TimeSpan.FromSeconds(15));
     private static readonly HttpClient DownloadHttp = CreateHttp(Timeout.InfiniteTimeSpan);
-    public static readonly string AppVersion = typeof(UpdateController).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private bool _checking;
     private bool _installing;
