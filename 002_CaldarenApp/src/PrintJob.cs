@@ -44,18 +44,17 @@ public static class PrintJob
             // UI thread; they are released when the job has ended.
             var server = new LocalPrintServer();
             PrintQueue? queue = null;
+            Action release = () => { queue?.Dispose(); server.Dispose(); };
             try
             {
                 queue = server.GetPrintQueue(printerName);
                 queue.CurrentJobSettings.Description = jobName;
-                return (PrintQueue.CreateXpsDocumentWriter(queue),
-                        (Action)(() => { queue.Dispose(); server.Dispose(); }));
+                return (PrintQueue.CreateXpsDocumentWriter(queue), release);
             }
             catch
             {
                 // No release action comes back, so what was opened is released here.
-                queue?.Dispose();
-                server.Dispose();
+                release();
                 throw;
             }
         }, ticket, pageCount, pageSize, createPage, progress, ct);
