@@ -72,10 +72,10 @@ public sealed record ImageLook
         Saturation = Clean(Saturation, 0, 2, 1), CornerMm = Clean(CornerMm, 0, MaxCornerMm, 0),
         BorderMm = Clean(BorderMm, 0, MaxBorderMm, 0), MatMm = Clean(MatMm, 0, MaxMatMm, 0),
         MatBottomMm = Clean(MatBottomMm, 0, MaxMatMm, 0), ShadowMm = Clean(ShadowMm, 0, MaxShadowMm, 0),
-        Sharpen = Clean(Sharpen, 0, 1, 0), Advanced = (Advanced ?? new AdvancedLook()).Sanitized(),
+        Sharpen = Clean(Sharpen, 0, MaxSharpen, 0), Advanced = (Advanced ?? new AdvancedLook()).Sanitized(),
         Style = Enum.IsDefined(Style) ? Style : ArtStyle.None,
         StyleSize = Clean(StyleSize, 0, 1, 0.5), StyleAmount = Clean(StyleAmount, 0, 1, 1),
-        StyleLevels = Math.Clamp(StyleLevels, 2, 16),
+        StyleLevels = Math.Clamp(StyleLevels, 2, ArtStyles.MaxLevels),
     };
 
     /// <summary>Clamps a value into range; a non-finite value falls back to the default.</summary>

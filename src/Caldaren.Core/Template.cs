@@ -161,7 +161,7 @@ public sealed record Template
         new() { Name = "2 × 2", Kind = TemplateKind.Grid, Columns = 2, Rows = 2, MarginMm = 5, GapMm = 3 },
         new() { Name = "3 × 3", Kind = TemplateKind.Grid, Columns = 3, Rows = 3, MarginMm = 5, GapMm = 3 },
         new() { Name = "105 × 148 mm (A6)", Kind = TemplateKind.FixedSize, CellWidthMm = 105, CellHeightMm = 148 },
-        new() { Name = "Passikuva 36 × 47 mm", Kind = TemplateKind.FixedSize, CellWidthMm = 36, CellHeightMm = 47, MarginMm = 5, GapMm = 2 },
+        new() { Name = "Passikuva 36 × 47 mm", Kind = TemplateKind.FixedSize, CellWidthMm = PassportPhoto.WidthMm, CellHeightMm = PassportPhoto.HeightMm, MarginMm = 5, GapMm = 2 },
         new() { Name = "Korttiarkki 90 × 50 mm", Kind = TemplateKind.FixedSize, CellWidthMm = 90, CellHeightMm = 50, MarginMm = 5, GapMm = 2 },
     ];
 }

@@ -41,7 +41,7 @@ public static class Upscaling
         var outW = width * factor;
         var outH = height * factor;
         var result = new byte[(long)outW * outH * 4];
-        var scale = 4 / factor;
+        var scale = ModelScale / factor;
         var tilesX = (width + TileSize - 1) / TileSize;
         var tilesY = (height + TileSize - 1) / TileSize;
         var done = 0;
@@ -73,8 +73,8 @@ public static class Upscaling
                 }
 
                 var output = model(input, tw, th);
-                var outTW = tw * 4;
-                var planeO = outTW * th * 4;
+                var outTW = tw * ModelScale;
+                var planeO = outTW * th * ModelScale;
                 if (output.Length != 3 * planeO) throw new InvalidDataException("Malli palautti väärän kokoisen tuloksen.");
                 var n = scale * scale;
                 for (var oy = ty * factor; oy < bottom * factor; oy++)
