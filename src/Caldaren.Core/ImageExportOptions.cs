@@ -110,7 +110,7 @@ public sealed record ImageExportOptions(
 
     /// <summary>
     /// The file a numbered page goes to: the chosen path itself for a single page,
-    /// otherwise "plan-1.jpg", "plan-2.jpg" and so on. The counter is zero‑padded to the
+    /// otherwise "plan-1.jpg", "plan-2.jpg" and so on. The counter is zero-padded to the
     /// width of the page count so the files sort in page order ("plan-01" … "plan-12"),
     /// and it goes before the extension.
     /// </summary>

@@ -12,7 +12,7 @@ namespace Caldaren.Core;
 /// Transition width in mask units; 1 = straight linear ramp.
 /// </param>
 /// <param name="GrowPx">
-/// Controlled mask growth (+) or erosion (−), in natural-segmenter working pixels at 1024 px working size; the editor scales it to the preview's pixel density.
+/// Controlled mask growth (+) or erosion (−), in IS-Net working pixels at 1024 px working size; the editor scales it to the preview's pixel density.
 /// </param>
 /// <param name="FeatherPx">Final edge feather after threshold/growth.</param>
 public sealed record MattingOptions(

@@ -1,7 +1,7 @@
 namespace Caldaren.Core;
 
 /// <summary>
-/// Printable page‑size options, sized in millimetres. The ISO sizes are a small
+/// Printable page-size options, sized in millimetres. The ISO sizes are a small
 /// fixed set, but the document itself may be described by any height × width —
 /// a PDF page does not have to be an ISO format. Hence the explicit <see cref="Custom"/>
 /// entry rather than a catalogue of every page the world has ever printed.

@@ -1,17 +1,16 @@
 namespace Caldaren.Core;
 
 /// <summary>
-/// A rectangle in millimetres, PDF user space: origin is the page's
-/// lower-left corner and Y grows upward (llx, lly, urx, ury). Keeping the same
-/// convention lets these boxes be compared against page boxes without any coordinate
-/// juggling at the call site.
+/// A rectangle in millimetres on the page: origin is the page's top-left corner and Y
+/// grows downward, as the sheet is drawn. Keeping the same convention lets these boxes be
+/// compared against page boxes without any coordinate juggling at the call site.
 /// </summary>
 public readonly record struct RectMm(double X, double Y, double Width, double Height)
 {
-    /// <summary>Right edge (X + Width), in PDF user space.</summary>
+    /// <summary>Right edge (X + Width).</summary>
     public double Right => X + Width;
 
-    /// <summary>Top edge (Y + Height, because Y grows upward), in PDF user space.</summary>
+    /// <summary>Bottom edge (Y + Height, because Y grows downward).</summary>
     public double Bottom => Y + Height;
 
     /// <summary>Horizontal center (X + Width / 2).</summary>

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Caldaren.Core;
 
-/// <summary>Whole-text warp for the test view – a flat shear plus a pair of simple sine offsets, which
+/// <summary>Whole-text warp – a flat shear plus a pair of simple sine offsets, which
 /// reproduces a "skew/wave/arc/perspective" curve without dragging in a perspective renderer.</summary>
 public sealed record TextWarp
 {
