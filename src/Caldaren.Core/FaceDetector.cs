@@ -78,11 +78,10 @@ public sealed class FaceDetector : IDisposable
         var data = new DenseTensor<float>(tensor, [1, 3, InputSize, InputSize]);
         using var results = _session.Run([NamedOnnxValue.CreateFromTensor(_input, data)]);
         var outputs = results.ToDictionary(r => r.Name, r => r.AsTensor<float>().ToArray());
-        var faces = Decode(n => outputs[n], InputSize, InputSize, threshold)
+        return Decode(n => outputs[n], InputSize, InputSize, threshold)
             .Select(f => f.Scaled(1 / scale))
             .OrderByDescending(f => f.Area)
             .ToArray();
-        return faces;
     }
 
     /// <summary>

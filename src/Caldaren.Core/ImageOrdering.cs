@@ -29,22 +29,18 @@ public static class ImageOrdering
     {
         var keyed = items.Select(item => (item, info: info(item))).ToList();
 
-        var compare = order switch
+        Comparison<(T item, ImageSortInfo info)> compare = order switch
         {
-            ImageOrder.Taken => (
-                Comparison<(T item, ImageSortInfo info)>)((a, b) => a.info.When.CompareTo(b.info.When)),
-            ImageOrder.Modified => (
-                Comparison<(T item, ImageSortInfo info)>)((a, b) => a.info.Modified.CompareTo(b.info.Modified)),
-            ImageOrder.PortraitFirst => (
-                Comparison<(T item, ImageSortInfo info)>)((a, b) =>
+            ImageOrder.Taken => (a, b) => a.info.When.CompareTo(b.info.When),
+            ImageOrder.Modified => (a, b) => a.info.Modified.CompareTo(b.info.Modified),
+            ImageOrder.PortraitFirst => (a, b) =>
                     a.info.IsPortrait != b.info.IsPortrait
                         ? (a.info.IsPortrait ? -1 : 1)
-                        : a.info.When.CompareTo(b.info.When)),  // date within each orientation
-            ImageOrder.LandscapeFirst => (
-                Comparison<(T item, ImageSortInfo info)>)((a, b) =>
+                        : a.info.When.CompareTo(b.info.When),  // date within each orientation
+            ImageOrder.LandscapeFirst => (a, b) =>
                     a.info.IsPortrait != b.info.IsPortrait
                         ? (a.info.IsPortrait ? 1 : -1)
-                        : a.info.When.CompareTo(b.info.When)),
+                        : a.info.When.CompareTo(b.info.When),
             _ => static (_, _) => 0
         };
 

@@ -87,7 +87,7 @@ public static class LayoutEngine
     /// </summary>
     public static (bool Landscape, bool RotateCells, int Capacity) BestOrientation(Template template, PaperSize paper)
     {
-        (bool, bool, int) best = (false, false, -1);
+        (bool Landscape, bool RotateCells, int Capacity) best = (false, false, -1);
         foreach (bool rotateCells in new[] { false, true })
         {
             foreach (bool landscape in new[] { false, true })
@@ -96,7 +96,7 @@ public static class LayoutEngine
                 int count = Build(template, pageWidth, pageHeight, rotateCells).Count;
                 // Strict comparison keeps the earlier combination on ties. Because best starts at
                 // -1, a template that fits nothing still returns (false, false, 0).
-                if (count > best.Item3)
+                if (count > best.Capacity)
                 {
                     best = (landscape, rotateCells, count);
                 }
