@@ -203,16 +203,16 @@ public static class ArtStyles
         var gray = Luma(p, n);
 
         var blur = (float[])gray.Clone();
-        var clarify = System.Math.Max(1, (int)System.Math.Round(System.Math.Max(w, h) * (0.003 + 0.014 * size)));
-        Blur(blur, w, h, clarify);
+        var blurRadius = System.Math.Max(1, (int)System.Math.Round(System.Math.Max(w, h) * (0.003 + 0.014 * size)));
+        Blur(blur, w, h, blurRadius);
 
         float[]? colorB = null, colorG = null, colorR = null;
         if (kind == Kind.Colored)
         {
             (colorB, colorG, colorR) = Planes(p, n);
-            Blur(colorB, w, h, clarify);
-            Blur(colorG, w, h, clarify);
-            Blur(colorR, w, h, clarify);
+            Blur(colorB, w, h, blurRadius);
+            Blur(colorG, w, h, blurRadius);
+            Blur(colorR, w, h, blurRadius);
         }
 
         var gamma = kind switch { Kind.Colored => 1.3f, Kind.Charcoal => 2.2f, _ => 1.7f };
@@ -375,12 +375,12 @@ public static class ArtStyles
         var ca = System.Math.Cos(angle);
         var sa = System.Math.Sin(angle);
 
-        double Ua(double x, double y) => (x * ca + y * sa) / cell;
-        double Ub(double x, double y) => (-x * sa + y * ca) / cell;
+        double U(double x, double y) => (x * ca + y * sa) / cell;
+        double V(double x, double y) => (-x * sa + y * ca) / cell;
         // The four image corners are projected onto the rotated grid so that every pixel centre
         // lands in some cell. u0 and v0 shift cell indices so they start at zero.
-        var us = new[] { Ua(0, 0), Ua(w, 0), Ua(0, h), Ua(w, h) };
-        var vs = new[] { Ub(0, 0), Ub(w, 0), Ub(0, h), Ub(w, h) };
+        var us = new[] { U(0, 0), U(w, 0), U(0, h), U(w, h) };
+        var vs = new[] { V(0, 0), V(w, 0), V(0, h), V(w, h) };
         var u0 = (int)System.Math.Floor(us.Min());
         var v0 = (int)System.Math.Floor(vs.Min());
         var nu = (int)System.Math.Floor(us.Max()) - u0 + 1;
@@ -392,9 +392,9 @@ public static class ArtStyles
         {
             for (var x = 0; x < w; x++)
             {
-                var ui = (int)System.Math.Floor(Ua(x + 0.5, y + 0.5)) - u0;
-                var vi = ((int)System.Math.Floor(Ub(x + 0.5, y + 0.5)) - v0) * nu + ui;
-                var cell4 = vi * 4;
+                var ui = (int)System.Math.Floor(U(x + 0.5, y + 0.5)) - u0;
+                var cellNo = ((int)System.Math.Floor(V(x + 0.5, y + 0.5)) - v0) * nu + ui;
+                var cell4 = cellNo * 4;
                 var pix = (y * w + x) * 4;
                 sums[cell4] += p[pix];
                 sums[cell4 + 1] += p[pix + 1];
@@ -407,8 +407,8 @@ public static class ArtStyles
         {
             for (var x = 0; x < w; x++)
             {
-                var fu = Ua(x + 0.5, y + 0.5);
-                var fv = Ub(x + 0.5, y + 0.5);
+                var fu = U(x + 0.5, y + 0.5);
+                var fv = V(x + 0.5, y + 0.5);
                 var cu = (int)System.Math.Floor(fu);
                 var cv = (int)System.Math.Floor(fv);
                 var du = fu - cu - 0.5;
@@ -418,12 +418,12 @@ public static class ArtStyles
                 // The pixel being drawn was counted into this same cell during accumulation, so
                 // the count is at least 1 here.
                 var sampleCount = System.Math.Max(1L, sums[cellIndex + 3]);
-                var sr = sums[cellIndex] / (double)sampleCount;
-                var sg = sums[cellIndex + 1] / (double)sampleCount;
-                var sb = sums[cellIndex + 2] / (double)sampleCount;
+                var meanB = sums[cellIndex] / (double)sampleCount;
+                var meanG = sums[cellIndex + 1] / (double)sampleCount;
+                var meanR = sums[cellIndex + 2] / (double)sampleCount;
                 // sums[cellIndex + 2] is channel 2, which is red in BGRA, so it gets the 0.299
                 // weight.
-                var luma = 0.299 * sb + 0.587 * sg + 0.114 * sr;
+                var luma = 0.299 * meanR + 0.587 * meanG + 0.114 * meanB;
 
                 // Piste kasvaa tummuuden mukaan.
                 var darkness = 1.0 - luma / 255.0;
@@ -431,17 +431,17 @@ public static class ArtStyles
                 // The +0.5 after scaling to pixels gives a one-pixel soft edge. At darkness 1 the
                 // radius is 0.72, which is larger than the half-diagonal of about 0.707, so a
                 // black cell is fully inked.
-                var radius = (float)System.Math.Clamp((0.72 * System.Math.Sqrt(System.Math.Max(0, darkness)) - System.Math.Sqrt(du * du + dv * dv)) * cell + 0.5, 0, 1);
+                var coverage = (float)System.Math.Clamp((0.72 * System.Math.Sqrt(System.Math.Max(0, darkness)) - System.Math.Sqrt(du * du + dv * dv)) * cell + 0.5, 0, 1);
 
                 var idx = (y * w + x) * 4;
-                double[] brand = { sr, sg, sb };
+                double[] mean = { meanB, meanG, meanR };
                 // Paper tint in BGRA order.
                 float[] paper = { 242f, 248f, 250f };
                 for (var ch = 0; ch < 3; ch++)
                 {
                     // Piste on väriltään oman sommittelunsa aiheen sävy, ei paperin oma.
-                    var ink = luma + (brand[ch] - luma) * 1.25;
-                    p[idx + ch] = Byte((float)(paper[ch] + (ink - paper[ch]) * radius));
+                    var ink = luma + (mean[ch] - luma) * 1.25;
+                    p[idx + ch] = Byte((float)(paper[ch] + (ink - paper[ch]) * coverage));
                 }
             }
         });
@@ -453,7 +453,7 @@ public static class ArtStyles
     /// sen neljästä ympäri pisteen haarasta siten, että se säilyttää reunan ja tasoittaa sen puoleiset alueet.</summary>
     private static void Kuwahara(byte[] p, int w, int h, int r)
     {
-        // The summed-area tables have an extra leading zero row and column, so S can read index x0
+        // The summed-area tables have an extra leading zero row and column, so BoxSum can read index x0
         // or y0 minus one without a bounds check.
         var stride = w + 1;
         var length = stride * (h + 1);
@@ -522,8 +522,8 @@ public static class ArtStyles
                     var y1 = System.Math.Min(h - 1, q < 2 ? y : y + r);
                     var n = (double)(x1 - x0 + 1) * (y1 - y0 + 1);
 
-                    var meanL = (double)S(sumL, stride, x0, y0, x1, y1) / n;
-                    var variance = (double)S(sumL2, stride, x0, y0, x1, y1) / n - meanL * meanL;
+                    var meanL = BoxSum(sumL, stride, x0, y0, x1, y1) / n;
+                    var variance = BoxSum(sumL2, stride, x0, y0, x1, y1) / n - meanL * meanL;
                     // On a tie the earlier quadrant wins, in the order upper-left, upper-right,
                     // lower-left, lower-right.
                     if (variance >= bestVar)
@@ -532,9 +532,9 @@ public static class ArtStyles
                     }
 
                     bestVar = variance;
-                    bestB = S(sumB, stride, x0, y0, x1, y1) / n;
-                    bestG = S(sumG, stride, x0, y0, x1, y1) / n;
-                    bestR = S(sumR, stride, x0, y0, x1, y1) / n;
+                    bestB = BoxSum(sumB, stride, x0, y0, x1, y1) / n;
+                    bestG = BoxSum(sumG, stride, x0, y0, x1, y1) / n;
+                    bestR = BoxSum(sumR, stride, x0, y0, x1, y1) / n;
                 }
 
                 var idx = (y * w + x) * 4;
@@ -546,7 +546,7 @@ public static class ArtStyles
         System.Buffer.BlockCopy(result, 0, p, 0, p.Length);
     }
 
-    internal static long S(long[] a, int stride, int x0, int y0, int x1, int y1)
+    internal static long BoxSum(long[] a, int stride, int x0, int y0, int x1, int y1)
         => a[(y1 + 1) * stride + x1 + 1] - a[y0 * stride + x1 + 1] - a[(y1 + 1) * stride + x0] + a[y0 * stride + x0];
 
     /// <summary>Sobelin reunavoimakkuus annetulla askeleella, pehmeästi rajattuna välille low–high.</summary>
@@ -657,7 +657,7 @@ public static class ArtStyles
             // A fixed integer hash gives the same noise on every redraw. The result is 0–1.
             var n = x * 374761393 + y * 668265263;
             n = (n ^ (n >>> 13)) * 1274126177;
-            return ((uint)((n ^ (n >>> 16)) & 0xFFFF)) / 65535f;
+            return ((n ^ (n >>> 16)) & 0xFFFF) / 65535f;
         }
     }
 

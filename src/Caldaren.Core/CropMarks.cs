@@ -38,10 +38,10 @@ public static class CropMarks {
             }
         }else{
             foreach(var f in frames){
-                foreach(var(cx,sxs)in new[]{(f.X,-1),(f.Right,1)})
-                foreach(var(cy,sys)in new[]{(f.Y,-1),(f.Bottom,1)}){
+                foreach(var(cx,signX)in new[]{(f.X,-1),(f.Right,1)})
+                foreach(var(cy,signY)in new[]{(f.Y,-1),(f.Bottom,1)}){
                     // Ordering keeps the smaller coordinate first, so set dedup sees one form.
-                    var(xa,xb)=Order(cx+sxs*g,cx+sxs*(g+len));var(ya,yb)=Order(cy+sys*g,cy+sys*(g+len));
+                    var(xa,xb)=Order(cx+signX*g,cx+signX*(g+len));var(ya,yb)=Order(cy+signY*g,cy+signY*(g+len));
                     Add(xa,xb,cy,cy);Add(cx,cx,ya,yb);
                 }
             }

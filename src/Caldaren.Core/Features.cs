@@ -134,9 +134,9 @@ public static class CropMath
         double h = Math.Sqrt(frame.Width * frame.Height / aspect), w = h * aspect;
         if (w > pageWidth) { w = pageWidth; h = w / aspect; }
         if (h > pageHeight) { h = pageHeight; w = h * aspect; }
-        double cx = Math.Clamp(frame.CenterX - w / 2, 0, Math.Max(0, pageWidth - w));
-        double cy = Math.Clamp(frame.CenterY - h / 2, 0, Math.Max(0, pageHeight - h));
-        return new RectMm(cx, cy, w, h);
+        double x = Math.Clamp(frame.CenterX - w / 2, 0, Math.Max(0, pageWidth - w));
+        double y = Math.Clamp(frame.CenterY - h / 2, 0, Math.Max(0, pageHeight - h));
+        return new RectMm(x, y, w, h);
     }
 
     /// <summary>
@@ -206,29 +206,28 @@ public static class AutoEnhance
         {
             // A linear stretch around mid-gray, capped at 1.8x; the mean is eased
             // halfway toward a target level, limited by the headroom at both ends.
-            double raw = 1 / (high - low);
-            double value = Math.Clamp(raw, 1.0, 1.8);
+            double stretch = Math.Clamp(1 / (high - low), 1.0, 1.8);
             // Eases the mean halfway toward 0.46; a mean of 0.3 gives a pivot of 0.38.
             double pivot = mean + (0.46 - mean) * 0.5;
             // brightLift is twice the room above the stretched high end and darkLift twice the
             // room below the stretched low end; together they bound the brightness shift.
-            double brightLift = 2 * (1 - (value * (high - 0.5) + 0.5));
-            double darkLift = -2 * (value * (low - 0.5) + 0.5);
+            double brightLift = 2 * (1 - (stretch * (high - 0.5) + 0.5));
+            double darkLift = -2 * (stretch * (low - 0.5) + 0.5);
             // Example: low 0.2, high 0.8 and mean 0.3 give a stretch of 1.67, which maps the span
             // exactly to 0 to 1, so both lifts and the brightness are 0.
             brightness = Math.Clamp(
-                Math.Clamp((pivot - (value * (mean - 0.5) + 0.5)) * 2,
+                Math.Clamp((pivot - (stretch * (mean - 0.5) + 0.5)) * 2,
                     Math.Min(darkLift, 0), Math.Max(brightLift, 0)),
                 -0.4, 0.4);
             // Maps a stretch of 1 to 0 and 1.8 to about 0.35.
-            contrast = Math.Clamp(4 * Math.Atan(value) / Math.PI - 1,
+            contrast = Math.Clamp(4 * Math.Atan(stretch) / Math.PI - 1,
                 0, 0.5);
         }
 
-        double level = chroma / count;
+        double meanChroma = chroma / count;
         // Mean chroma of 0.35 or more gives 1; lower chroma raises it, for example 0.1 gives 1.2,
         // capped at 1.25.
-        double saturation = Math.Clamp(1 + (0.35 - level) * 0.8, 1, 1.25);
+        double saturation = Math.Clamp(1 + (0.35 - meanChroma) * 0.8, 1, 1.25);
         return current with
         {
             Brightness = Math.Round(brightness, 3), Contrast = Math.Round(contrast, 3),

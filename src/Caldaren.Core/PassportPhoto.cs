@@ -29,7 +29,7 @@ public static class PassportPhoto
     /// <summary>The top and bottom of the head in image units, and its horizontal
     /// centre: 1.75 times the eyes-to-mouth distance above and below the eyes,
     /// centred between the eyes and the mouth.</summary>
-    public static (double topMm, double bottomMm, double centerXMm) Head(Face face)
+    public static (double Top, double Bottom, double CenterX) Head(Face face)
     {
         var eyes = face.EyeCenter;
         var mouth = face.MouthCenter;
@@ -60,7 +60,7 @@ public static class PassportPhoto
             height = Math.Min(HeightMm * scale, imageHeight);
         // When not shrunk, head/scale is 34, so the 13 mm of white splits into 5 mm above and 8 mm
         // below.
-        double slack = (HeightMm - head / scale) * 5 / 13;      // keep the top/bottom ratio
+        double slack = (HeightMm - head / scale) * TargetTopMm / 13;      // keep the top/bottom ratio
         // Clamping keeps the crop inside the image. The face may then sit off-centre, and the
         // offset reports that.
         double left = Math.Clamp(centerX - width / 2, 0, imageWidth - width);
@@ -68,12 +68,10 @@ public static class PassportPhoto
         var crop = new ImageCrop(left / imageWidth, cropTop / imageHeight,
             (left + width) / imageWidth, (cropTop + height) / imageHeight);
 
-        // The first value is the white above the head and goes into TopMm. The second is the head
-        // height and goes into HeadMm.
-        double headMm = (top - cropTop) / scale, chinMm = head / scale;
+        double topMm = (top - cropTop) / scale, headMm = head / scale;
         double offset = (centerX - (left + width / 2)) / scale;   // face → frame centre
-        return new PassportFit(crop, chinMm, headMm,
-            HeightMm - headMm - chinMm, offset, face.TiltDegrees);
+        return new PassportFit(crop, headMm, topMm,
+            HeightMm - topMm - headMm, offset, face.TiltDegrees);
     }
 }
 

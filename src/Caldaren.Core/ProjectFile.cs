@@ -71,10 +71,10 @@ public static class ProjectFile
     internal static ProjectData Validate(ProjectData? data)
     {
         // [.., _] needs at least one page. Null entries anywhere in pages or texts fail the check.
-        bool project = data?.Pages is [.., _] pages && data.Template is not null && data.Images is not null &&
+        bool valid = data?.Pages is [.., _] pages && data.Template is not null && data.Images is not null &&
                        !pages.Any(p => p?.Frames is null || p.Texts is null
                            || p.Texts.Any(t => t?.Style?.Fill is null || t.Text is null));
-        if (!project) throw new InvalidDataException("Tiedosto ei ole Caldaren-työ tai se on vioittunut.");
+        if (!valid) throw new InvalidDataException("Tiedosto ei ole Caldaren-työ tai se on vioittunut.");
         if (data!.Version > ProjectData.CurrentVersion)
             throw new InvalidDataException("Työ on tallennettu uudemmalla Arkin versiolla.");
         return data;

@@ -31,7 +31,7 @@ public sealed class ProjectSnapshot
     /// </summary>
     public static ProjectSnapshot Create(ProjectData data, ProjectSnapshot? previous = null)
     {
-        var json = ProjectFile.CompactOptions;
+        var options = ProjectFile.CompactOptions;
         var pages = data.Pages;
 
         string header;
@@ -40,7 +40,7 @@ public sealed class ProjectSnapshot
             // Pages are emptied for a moment so the header holds only the settings. The finally
             // block puts them back even when serializing throws.
             data.Pages = new List<ProjectPage>();
-            header = JsonSerializer.Serialize(data, json);
+            header = JsonSerializer.Serialize(data, options);
         }
         finally { data.Pages = pages; }
         // Taking the previous instance lets the new equal string be freed and lets ContentEquals
@@ -50,7 +50,7 @@ public sealed class ProjectSnapshot
         var serialized = new string[pages.Count];
         for (int i = 0; i < pages.Count; i++)
         {
-            var page = JsonSerializer.Serialize(pages[i], json);
+            var page = JsonSerializer.Serialize(pages[i], options);
             // A first snapshot keeps all its own strings.
             serialized[i] = previous is null ? page : Reuse(page, previous._pages, i);
         }
@@ -81,12 +81,12 @@ public sealed class ProjectSnapshot
     /// <summary>Rebuilds the work as it was when the snapshot was taken.</summary>
     public ProjectData ToData()
     {
-        var json = ProjectFile.CompactOptions;
+        var options = ProjectFile.CompactOptions;
         try
         {
-            var data = JsonSerializer.Deserialize<ProjectData>(Header, json);
+            var data = JsonSerializer.Deserialize<ProjectData>(Header, options);
             if (data != null)
-                data.Pages = _pages.Select(p => JsonSerializer.Deserialize<ProjectPage>(p, json)!).ToList();
+                data.Pages = _pages.Select(p => JsonSerializer.Deserialize<ProjectPage>(p, options)!).ToList();
             // Validate's own InvalidDataException passes through unwrapped.
             return ProjectFile.Validate(data);
         }

@@ -32,20 +32,20 @@ public static class RedEyeFix
         bool[] visited = new bool[width * height];
         // Each pixel is pushed at most once because it is marked visited before the push, so width
         // × height slots always suffice.
-        int[] stack = new int[width * height];
+        int[] queue = new int[width * height];
         int found = 0;
         for (int start = 0; start < visited.Length; start++)
         {
             if (visited[start] || !IsRed(start)) continue;
             // `size` is the read position of a breadth-first queue. When the loop ends it equals
             // the number of red pixels in the region.
-            int size = 0, top = 0;
-            stack[top++] = start;
+            int size = 0, tail = 0;
+            queue[tail++] = start;
             visited[start] = true;
             int minX = width, maxX = 0, minY = height, maxY = 0;
-            while (size < top)
+            while (size < tail)
             {
-                int index = stack[size++];
+                int index = queue[size++];
                 int x = index % width, y = index / width;
                 if (x < minX) minX = x; if (x > maxX) maxX = x;
                 if (y < minY) minY = y; if (y > maxY) maxY = y;
@@ -56,7 +56,7 @@ public static class RedEyeFix
                     if (next >= 0 && !visited[next] && IsRed(next))
                     {
                         visited[next] = true;
-                        stack[top++] = next;
+                        queue[tail++] = next;
                     }
                 }
             }

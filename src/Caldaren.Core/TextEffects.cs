@@ -254,9 +254,9 @@ public static class TextEffects
         float hx = lx / length, hy = ly / length, hz = 1.7071f / length;
 
         float gloss = (float)bevel.Gloss, edge = (float)bevel.Edge, edgeSize = Math.Max(1.2f, size * 0.3f);
-        float edgeBlue = (float)((uint)bevel.EdgeColor & 0xFF);
-        float edgeGreen = (float)(bevel.EdgeColor >> 8 & 0xFF);
-        float edgeRed = (float)(bevel.EdgeColor >> 16 & 0xFF);
+        float edgeBlue = bevel.EdgeColor & 0xFF;
+        float edgeGreen = bevel.EdgeColor >> 8 & 0xFF;
+        float edgeRed = bevel.EdgeColor >> 16 & 0xFF;
 
         Parallel.For(0, height, y =>
         {
@@ -269,10 +269,10 @@ public static class TextEffects
 
                 var dx = (surface[y * width + Math.Min(width - 1, x + 1)] - surface[y * width + Math.Max(0, x - 1)]) / 2;
                 var dy = (surface[Math.Min(height - 1, y + 1) * width + x] - surface[Math.Max(0, y - 1) * width + x]) / 2;
-                var length0 = MathF.Sqrt(dx * dx + dy * dy + 1);
-                var nx = -dx / length0;
-                var ny = -dy / length0;
-                var nz = 1 / length0;
+                var normalLength = MathF.Sqrt(dx * dx + dy * dy + 1);
+                var nx = -dx / normalLength;
+                var ny = -dy / normalLength;
+                var nz = 1 / normalLength;
 
                 // Divided by 0.7071 so a flat face scores 1 and keeps its full colour; faces
                 // turned away drop to 0.45.
@@ -284,10 +284,10 @@ public static class TextEffects
                 var spec = MathF.Pow(Math.Max(0, nx * hx + ny * hy + nz * hz), 24);
                 // A flat face's normal is (0, 0, 1), which gives exactly hz. Subtracting that
                 // highlight leaves flat tops without shine.
-                var backSpec = MathF.Pow(hz, 24);
+                var flatSpec = MathF.Pow(hz, 24);
                 var reflect = MathF.Pow(Math.Max(0, -(nx * lx + ny * ly) * 1.4f), 3);
 
-                var shine = Math.Min(1, gloss * (Math.Max(0, spec - backSpec) * 1.1f + reflect * 0.45f));
+                var shine = Math.Min(1, gloss * (Math.Max(0, spec - flatSpec) * 1.1f + reflect * 0.45f));
 
                 // The rim is full within half a pixel of the edge and gone at 0.5 + edgeSize. At
                 // size 10 that is 3.5 pixels.

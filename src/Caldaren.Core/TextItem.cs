@@ -159,7 +159,7 @@ public sealed class TextItem
     }
 
     public CharFormat FormatAt(int index)
-        => index >= 0 && index < _formats.Count ? _formats[index]! ?? CharFormat.None : CharFormat.None;
+        => index >= 0 && index < _formats.Count ? _formats[index] ?? CharFormat.None : CharFormat.None;
     void SetFormat(int index, CharFormat format)
     {
         while (_formats.Count <= index) _formats.Add(null);
@@ -174,7 +174,7 @@ public sealed class TextItem
         {
             var f = change(FormatAt(i));
             // Scale is kept within 0.1 to 20 whatever the change returns.
-            SetFormat(i, f with { Scale = Math.Clamp(f.Scale, 0.1, 20) });
+            SetFormat(i, f with { Scale = Math.Clamp(f.Scale, CharFormat.MinScale, CharFormat.MaxScale) });
         }
     }
 
@@ -249,16 +249,16 @@ public sealed class TextItem
         for (int i = 0; i < next.Count; i++) if (next[i] != CharFormat.None) SetFormat(i, next[i]);
 
         int first = before.Take(prefix).Count(e => e == "\n");
-        int oldParagraphs = before.Skip(prefix).Take(removed).Count(e => e == "\n");
+        int removedParagraphs = before.Skip(prefix).Take(removed).Count(e => e == "\n");
         int insertedParagraphs = after.Skip(prefix).Take(inserted).Count(e => e == "\n");
         var paragraphs = Enumerable.Range(0, before.Count(e => e == "\n") + 1).Select(ParagraphAt).ToList();
-        var format2 = paragraphs[first];
+        var firstFormat = paragraphs[first];
         // Each removed newline merges the following paragraph into the one where the edit starts,
         // and each inserted newline adds a copy of that paragraph's format. With paragraphs A, B,
         // C, deleting the newline after A gives A, C; typing two newlines inside A gives A, A, A,
         // B, C.
-        paragraphs.RemoveRange(first + 1, Math.Min(oldParagraphs, paragraphs.Count - first - 1));
-        paragraphs.InsertRange(first + 1, Enumerable.Repeat(format2, insertedParagraphs));
+        paragraphs.RemoveRange(first + 1, Math.Min(removedParagraphs, paragraphs.Count - first - 1));
+        paragraphs.InsertRange(first + 1, Enumerable.Repeat(firstFormat, insertedParagraphs));
         // The list empties when all formats are default, matching the getter's null.
         _paragraphs = paragraphs.Any(p => p != ParagraphFormat.Default) ? paragraphs : [];
     }

@@ -74,8 +74,8 @@ public static class TextWrap
         Func<int, int, double> width)
     {
         var lines = new List<TextLine>();
+        int paragraphStart = 0;
         int paragraph = 0;
-        int measure = 0;
         // The loop runs one past the end, so the last paragraph is wrapped even without a "\n"
         // after it. An empty list, or text ending in "\n", produces one trailing empty line.
         for (int i = 0; i <= elements.Count; i++)
@@ -87,8 +87,8 @@ public static class TextWrap
 
             // The width index counts paragraphs, not lines, so every line of a paragraph gets the
             // same width. The "\n" element belongs to no line.
-            Paragraph(elements, paragraph, i, maxWidth(measure++), width, lines);
-            paragraph = i + 1;
+            Paragraph(elements, paragraphStart, i, maxWidth(paragraph++), width, lines);
+            paragraphStart = i + 1;
         }
 
         return lines;
@@ -136,7 +136,7 @@ public static class TextWrap
         {
             // The last break that fits: after a run of spaces, after a hyphen or at the
             // paragraph end. Trailing spaces stay with the line.
-            int break_ = start;
+            int lineEnd = start;
             for (int position = start + 1; position <= end; position++)
             {
                 // A position is a break only at the paragraph end, where a run of spaces ends, or
@@ -154,23 +154,23 @@ public static class TextWrap
                     break;
                 }
 
-                break_ = position;
+                lineEnd = position;
             }
 
             // A word too long for any line is broken after a character instead.
-            if (break_ == start)
+            if (lineEnd == start)
             {
                 // At least one element is always taken, so the loop moves forward even when a
                 // single element is wider than the line.
-                break_ = start + 1;
-                while (break_ < end && Fits(start, break_ + 1))
+                lineEnd = start + 1;
+                while (lineEnd < end && Fits(start, lineEnd + 1))
                 {
-                    break_++;
+                    lineEnd++;
                 }
             }
 
-            lines.Add(new TextLine(start, break_ - start));
-            start = break_;
+            lines.Add(new TextLine(start, lineEnd - start));
+            start = lineEnd;
         }
     }
 }

@@ -43,7 +43,7 @@ public static class WorkPackage
         project.Relative = [];
 
         var entries = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var paths = new Dictionary<string, string>(StringComparer.Ordinal);
+        var entryByHash = new Dictionary<string, string>(StringComparer.Ordinal);
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var toCopy = new List<(string Source, string Entry)>();
         var missing = new List<string>();
@@ -58,10 +58,10 @@ public static class WorkPackage
                 continue;
             }
             var fingerprint = Hash(source);
-            if (!paths.TryGetValue(fingerprint, out var entry))
+            if (!entryByHash.TryGetValue(fingerprint, out var entry))
             {
                 entry = ImageFolder + UniqueName(Path.GetFileName(source), taken);
-                paths[fingerprint] = entry;
+                entryByHash[fingerprint] = entry;
                 toCopy.Add((source, entry));
             }
             entries[source] = entry;
@@ -106,8 +106,7 @@ public static class WorkPackage
             using var zip = ZipFile.OpenRead(path);
             using var reader = new StreamReader((zip.GetEntry(DataEntry)
                 ?? throw new InvalidDataException("Tiedosto ei ole Caldaren-työ tai se on vioittunut.")).Open());
-            var json = reader.ReadToEnd();
-            var data = ProjectFile.FromJson(json);
+            var data = ProjectFile.FromJson(reader.ReadToEnd());
             Directory.CreateDirectory(imageFolder);
             var extracted = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in zip.Entries)
