@@ -8,10 +8,6 @@ public partial class App : Application
     /// <summary>Ohjelman virheloki; kaikki ikkunat ja taustatyöt kirjaavat samaan tiedostoon.</summary>
     public static ErrorLog Log { get; } = new ErrorLog(ErrorLog.DefaultPath, UpdateController.AppVersion);
 
-    /// <summary>
-    /// Both XAML files are in src/, so a StartupUri would resolve against the wrong folder; the
-    /// window is created here instead.
-    /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
