@@ -58,9 +58,9 @@ public sealed class Frame
 
     public int ImagePixelHeight => Image == null ? 0 : QuarterTurns % 2 != 0 ? CroppedWidth : CroppedHeight;
 
-    int CroppedWidth => Crop.ToPixels(Image!.PixelWidth, Image.PixelHeight).Item3;
+    int CroppedWidth => Crop.ToPixels(Image!.PixelWidth, Image.PixelHeight).Width;
 
-    int CroppedHeight => Crop.ToPixels(Image!.PixelWidth, Image.PixelHeight).Item4;
+    int CroppedHeight => Crop.ToPixels(Image!.PixelWidth, Image.PixelHeight).Height;
 
     public ImageCrop OrientedCrop => Crop.ToOriented(QuarterTurns);
 

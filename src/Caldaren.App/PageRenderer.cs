@@ -32,14 +32,14 @@ public static class PageRenderer
         Func<Frame, BitmapSource> bitmap, double scale, double left = 0, double top = 0,
         Func<Frame, ImageLook>? lookOf = null)
     {
-        var b = document.OutputTransform.Item1;
-        double bleed = document.BleedMm * b;
+        var fitScale = document.OutputTransform.scale;
+        double bleed = document.BleedMm * fitScale;
         ImageLook LookOf(Frame f) => lookOf?.Invoke(f) ?? f.Look;
         // A frame bleeds only when it is Fill or Stretch and has no rounded corner, border or mat.
         // Otherwise its image stays clipped to the frame itself.
-        bool Bleeds(Frame r) => bleed > 0
-            && (r.Fit == FitMode.Fill || r.Fit == FitMode.Stretch)
-            && LookOf(r) is { CornerMm: <= 0, BorderMm: <= 0, HasMat: false };
+        bool Bleeds(Frame f) => bleed > 0
+            && (f.Fit == FitMode.Fill || f.Fit == FitMode.Stretch)
+            && LookOf(f) is { CornerMm: <= 0, BorderMm: <= 0, HasMat: false };
         // The box grows by the bleed on every side. A 100 × 50 mm frame with 3 mm bleed at 10 mm,
         // 10 mm becomes 106 × 56 mm at 7 mm, 7 mm.
         RectMm ImageBox(Frame f)
@@ -66,18 +66,18 @@ public static class PageRenderer
             if (frame.Image is null)
             {
                 if (frame.Shape is { } sh)
-                    DrawShape(dc, sh, ToRect(document.OutputRect(frame), scale, left, top), b * scale);
+                    DrawShape(dc, sh, ToRect(document.OutputRect(frame), scale, left, top), fitScale * scale);
                 continue;
             }
             var box = ToRect(document.OutputRect(frame), scale, left, top);
             var look = LookOf(frame);
             // The corner radius is capped at half the shorter side, which is the largest radius
             // that still fits.
-            var corner = Math.Min(look.CornerMm * b * scale, Math.Min(box.Width, box.Height) / 2);
+            var corner = Math.Min(look.CornerMm * fitScale * scale, Math.Min(box.Width, box.Height) / 2);
             // The shadow is drawn before the frame clip is pushed. Otherwise it would be clipped
             // away.
             if (look.ShadowMm > 0)
-                DrawShadow(dc, box, corner, look.ShadowMm * b * scale);
+                DrawShadow(dc, box, corner, look.ShadowMm * fitScale * scale);
             // Photos are clipped to the frame so overflow never shows on the page.
             dc.PushClip(corner > 0 ? new RectangleGeometry(box, corner, corner)
                 : new RectangleGeometry(box));
@@ -106,7 +106,7 @@ public static class PageRenderer
             // corner with a 4 DIP border gives an inset of 2 and a radius of 8.
             if (look.BorderMm > 0)
             {
-                var w = Math.Min(look.BorderMm * b * scale, Math.Min(box.Width, box.Height) / 2);
+                var w = Math.Min(look.BorderMm * fitScale * scale, Math.Min(box.Width, box.Height) / 2);
                 var c = System.Windows.Media.Color.FromArgb(
                     (byte)(look.BorderColor >> 24), (byte)(look.BorderColor >> 16),
                     (byte)(look.BorderColor >> 8), (byte)look.BorderColor);
@@ -220,7 +220,7 @@ public static class PageRenderer
         var pen = new Pen(System.Windows.Media.Brushes.Black, Math.Max(0.75, 0.15 * scale));
         foreach (var (x1, y1, x2, y2) in CropMarks.Compute(
             images, !document.IsFree, document.Printable,
-            document.BleedMm * document.OutputTransform.Item1))
+            document.BleedMm * document.OutputTransform.scale))
             dc.DrawLine(pen, new System.Windows.Point(left + x1 * scale, top + y1 * scale),
                 new System.Windows.Point(left + x2 * scale, top + y2 * scale));
     }
@@ -235,7 +235,7 @@ public static class PageRenderer
             .Select(document.OutputRect).ToList();
         return images.Count == 0 || CropMarks.Compute(
             images, !document.IsFree, document.Printable,
-            document.BleedMm * document.OutputTransform.Item1).Count > 0;
+            document.BleedMm * document.OutputTransform.scale).Count > 0;
     }
 
     /// <summary>A vector visual for PrintDialog or XpsDocumentWriter.</summary>
@@ -337,10 +337,10 @@ public static class PageRenderer
             _ => new System.Windows.Media.Imaging.BmpBitmapEncoder(),
         };
         // BMP and JPEG have no alpha channel.
-        var org = options.Format is ExportFormat.Jpeg or ExportFormat.Bmp
+        var source = options.Format is ExportFormat.Jpeg or ExportFormat.Bmp
             ? new FormatConvertedBitmap(bitmap, PixelFormats.Bgr24, null, 0)
             : bitmap;
-        encoder.Frames.Add(BitmapFrame.Create(org));
+        encoder.Frames.Add(BitmapFrame.Create(source));
         using var ms = new MemoryStream();
         encoder.Save(ms);
         return ms.ToArray();
@@ -361,11 +361,11 @@ public static class PageRenderer
         using var dc = output.RenderOpen();
         bool calibrated = PushCalibration(dc, calibration, scale);
         bool rotated = PushRotation(dc, document, scale);
-        var p0 = document.Printable;
+        var printable = document.Printable;
         // The printable area is inset by 0.2 mm on each side, so the 0.2 mm dashed line lies
         // wholly inside it.
         dc.DrawRectangle(null, dashed,
-            ToRect(new RectMm(p0.X + .2, p0.Y + .2, p0.Width - .4, p0.Height - .4), scale));
+            ToRect(new RectMm(printable.X + .2, printable.Y + .2, printable.Width - .4, printable.Height - .4), scale));
         double cx = document.PageWidth / 2, cy = document.PageHeight / 2;
         // Each ruler starts 50 mm before the page centre, so the two cross at their midpoints.
         double x = cx - 50, y = cy - 50;
@@ -377,16 +377,16 @@ public static class PageRenderer
                 System.Globalization.CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight,
                 new System.Windows.Media.Typeface("Segoe UI"), Units.MmToDip(3), System.Windows.Media.Brushes.Black, 1),
                 P(x, y));
-        Line(x, cy, x + 100, cy);
-        Line(cx, y, cx, y + 100);
+        Line(x, cy, x + PrintCalibration.LineMm, cy);
+        Line(cx, y, cx, y + PrintCalibration.LineMm);
         // Ticks are placed every 5 mm, 3 mm long at each 10 mm and 1.5 mm otherwise.
-        for (int i = 0; i <= 100; i += 5)
+        for (int i = 0; i <= PrintCalibration.LineMm; i += 5)
         {
             double h = i % 10 == 0 ? 3 : 1.5;
             Line(x + i, cy - h, x + i, cy);
             Line(cx, y + i, cx + h, y + i);
         }
-        double r = 20;
+        double r = PrintCalibration.CrossMm;
         // The cross is measured from the page corner, not the printable area, with 6 mm arms.
         Line(r - 6, r, r + 6, r); Line(r, r - 6, r, r + 6);
         Text("Risti 20 mm reunoista", r + 8, r - 1.5);

@@ -72,8 +72,7 @@ public sealed class PageSet {
         var content = _pages.SelectMany(p => p.Frames).Where(f => f.Image is not null).ToList();
         // With no pictures, the old page count is kept so texts stay on their own pages; otherwise
         // only as many pages as the pictures need.
-        var skipped = Distribute(content, content.Count == 0 ? _pages.Count : 1);
-        return skipped;
+        return Distribute(content, content.Count == 0 ? _pages.Count : 1);
     }
 
     // Automatic layout for the imported images: they are spread over as many pages as the

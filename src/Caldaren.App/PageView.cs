@@ -347,8 +347,8 @@ public sealed class PageView : FrameworkElement
     {
         // Never below 10 pixels either way, so the scale stays positive even when the control is
         // smaller than the rulers and padding.
-        var availableW = Math.Max(MaxZoom, ActualWidth - Ruler - 2 * Padding);
-        var availableH = Math.Max(MaxZoom, ActualHeight - Ruler - 2 * Padding);
+        var availableW = Math.Max(10, ActualWidth - Ruler - 2 * Padding);
+        var availableH = Math.Max(10, ActualHeight - Ruler - 2 * Padding);
         // Pixels per millimetre: the page fitted to the tighter axis, then magnified. Example: 800
         // × 1000 px of room for a 210 × 297 mm page gives min(3.81, 3.37) = 3.37 px/mm, and zoom 2
         // makes it 6.73.
@@ -429,7 +429,7 @@ public sealed class PageView : FrameworkElement
         if (box.Height < 60) return;
         // The bands are placed in 47ths of the photo's height: 4–6 and 38–40 from the top, and a
         // centre strip 3 wide between 6 and 38.
-        var mm = box.Height / 47.0;
+        var mm = box.Height / PassportPhoto.HeightMm;
         var fill = new SolidColorBrush(Color.FromArgb(60, 255, 140, 0));
         var edge = new Pen(new SolidColorBrush(Color.FromArgb(220, 255, 106, 0)), 1);
         void Band(double fromMm, double toMm, string label)
@@ -444,10 +444,10 @@ public sealed class PageView : FrameworkElement
                 new Typeface("Segoe UI"), 10, edge.Brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
             dc.DrawText(text, new Point(band.Right - text.Width - 3, band.Bottom + 1));
         }
-        Band(4, 6, "päälaki");
+        Band(PassportPhoto.MinTopMm, PassportPhoto.MaxTopMm, "päälaki");
         Band(38, 40, "leuka");
         var centre = box.X + box.Width / 2;
-        var half = 1.5 * mm;
+        var half = PassportPhoto.MaxOffsetMm * mm;
         dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 255, 140, 0)), null,
             new Rect(centre - half, box.Y + 6 * mm, 2 * half, 32 * mm));
         dc.DrawLine(new Pen(edge.Brush, 1) { DashStyle = DashStyles.Dash },
@@ -458,8 +458,8 @@ public sealed class PageView : FrameworkElement
     /// screen — the one conversion all text knobs go through, whatever the spin.</summary>
     private Point TextToScreen(TextItem item, Point local)
     {
-        var w = new RotateTransform(item.Rotation).Transform(local);
-        return new Point(_left + (item.X + w.X) * _scale, _top + (item.Y + w.Y) * _scale);
+        var rotated = new RotateTransform(item.Rotation).Transform(local);
+        return new Point(_left + (item.X + rotated.X) * _scale, _top + (item.Y + rotated.Y) * _scale);
     }
     private Point ScreenToText(TextItem item, Point screen)
     {
@@ -567,7 +567,7 @@ public sealed class PageView : FrameworkElement
             SelectedLetter = TextRenderer.Layout(item).Glyphs.LastOrDefault(g =>
                 g.Shape.Bounds.Contains(ScreenToText(item, p)))?.Index ?? SelectedLetter;
         // Ctrl on a text filled with a picture drags the picture, not the text.
-        bool own = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
+        bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         // The order of the arms matters. The knob comes first, and any knob of a boxed text
         // resizes the box before the stretch arms are reached.
         _drag = handle switch
@@ -577,7 +577,7 @@ public sealed class PageView : FrameworkElement
             4 or 6 => Drag.TextStretchY,
             5 or 7 => Drag.TextStretchX,
             >= 0 and < 4 => Drag.TextSize,
-            _ when own && item.ActiveFill(_selectedLetter).Kind == FillKind.Image => Drag.TextCover,
+            _ when ctrl && item.ActiveFill(_selectedLetter).Kind == FillKind.Image => Drag.TextCover,
             _ => Drag.TextMove
         };
         _textHandle = handle;
@@ -622,7 +622,7 @@ public sealed class PageView : FrameworkElement
                 // Distance from the text follows both axes — diagonally too, so a
                 // letter is never drawn out of proportion by the drag's direction.
                 var factor = ((Vector)local).Length / Math.Max(0.1, ((Vector)_startLocal).Length);
-                item.SizeMm = Math.Clamp(start.SizeMm * factor, 2, 400);
+                item.SizeMm = Math.Clamp(start.SizeMm * factor, TextItem.MinSizeMm, TextItem.MaxSizeMm);
                 break;
             case Drag.TextBoxSize:
                 // Handles 1, 2 and 5 move the right edge and 0, 3 and 7 the left one. Handles 2, 3
@@ -633,10 +633,10 @@ public sealed class PageView : FrameworkElement
                     local.X - _startLocal.X, local.Y - _startLocal.Y);
                 break;
             case Drag.TextStretchX:
-                item.ScaleX = Math.Clamp(start.ScaleX * Math.Abs(local.X) / Math.Max(0.1, Math.Abs(_startLocal.X)), 0.1, MaxZoom);
+                item.ScaleX = Math.Clamp(start.ScaleX * Math.Abs(local.X) / Math.Max(0.1, Math.Abs(_startLocal.X)), 0.1, 10);
                 break;
             case Drag.TextStretchY:
-                item.ScaleY = Math.Clamp(start.ScaleY * Math.Abs(local.Y) / Math.Max(0.1, Math.Abs(_startLocal.Y)), 0.1, MaxZoom);
+                item.ScaleY = Math.Clamp(start.ScaleY * Math.Abs(local.Y) / Math.Max(0.1, Math.Abs(_startLocal.Y)), 0.1, 10);
                 break;
             case Drag.TextRotate:
                 // The angle is measured around the text's anchor point in page millimetres.
@@ -653,9 +653,9 @@ public sealed class PageView : FrameworkElement
             case Drag.TextCover:
                 // Dragging slides the picture behind the letters, or behind the
                 // chosen letter when it has a fill of its own; the letters keep still.
-                var board = TextRenderer.Layout(item);
-                var window = item.OwnFill(_selectedLetter) is null ? board.Bounds
-                    : board.Glyphs.FirstOrDefault(g => g.Index == _selectedLetter)?.Shape.Bounds ?? board.Bounds;
+                var layout = TextRenderer.Layout(item);
+                var window = item.OwnFill(_selectedLetter) is null ? layout.Bounds
+                    : layout.Glyphs.FirstOrDefault(g => g.Index == _selectedLetter)?.Shape.Bounds ?? layout.Bounds;
                 // −1 addresses the fill of the whole text.
                 var index = item.OwnFill(_selectedLetter) is not null ? _selectedLetter : -1;
                 var before = start.ActiveFill(index);
@@ -684,7 +684,7 @@ public sealed class PageView : FrameworkElement
         SelectedText = item;
         item.SetActiveFill(idx, fill with
         {
-            ImageScale = Math.Clamp(fill.ImageScale * Math.Pow(1.1, steps), 0.05, MaxZoom)
+            ImageScale = Math.Clamp(fill.ImageScale * Math.Pow(1.1, steps), 0.05, 10)
         });
         TextEdited?.Invoke();
         InvalidateVisual();
@@ -718,8 +718,7 @@ public sealed class PageView : FrameworkElement
         var risk = new SolidColorBrush(Color.FromArgb(130, 220, 30, 30));
         foreach (var f in _document.Frames)
         {
-            var shown = _document.VisibleImageRect(f);
-            if (shown is { } image)
+            if (_document.VisibleImageRect(f) is { } image)
             {
                 var cut = Geometry.Combine(new RectangleGeometry(ToScreen(image)),
                     outside, GeometryCombineMode.Intersect, null);
@@ -796,8 +795,7 @@ public sealed class PageView : FrameworkElement
     /// around all of them and their count as the readout.</summary>
     private void DrawGroupSelection(DrawingContext dc)
     {
-        var color = Color.FromRgb(31, 111, 235);
-        var accent = new SolidColorBrush(color);
+        var accent = new SolidColorBrush(Color.FromRgb(31, 111, 235));
         var frames = SelectedFrames;
         foreach (var f in frames)
         {
@@ -821,8 +819,7 @@ public sealed class PageView : FrameworkElement
         if (_also.Count > 0 && SelectedFrames.Count > 1) { DrawGroupSelection(dc); return; }
         var r = _document.OutputRect(_selected);
         var box = ToScreen(r);
-        var color = Color.FromRgb(31, 111, 235);
-        var accent = new SolidColorBrush(color);
+        var accent = new SolidColorBrush(Color.FromRgb(31, 111, 235));
 
         dc.DrawRectangle(null, new Pen(accent, 2), box);
         if (_document.IsFree)
@@ -867,17 +864,17 @@ public sealed class PageView : FrameworkElement
 
         var pen = new Pen(Brushes.Gray, 1);
         var (stepDisplay, minor) = TickStep();
-        var mm = stepDisplay / minor;
+        var minorStep = stepDisplay / minor;
         var unit = Units.MmPer(Unit);
         for (int i = 0; i < 2; i++)
         {
             var isHorizontal = i == 0;
             var length = isHorizontal ? _document.PageWidth : _document.PageHeight;
             var origin = isHorizontal ? _left : _top;
-            var ticks = (int)Math.Floor(length / unit / mm + 1e-6);
+            var ticks = (int)Math.Floor(length / unit / minorStep + 1e-6);
             for (int n = 0; n <= ticks; n++)
             {
-                var value = n * mm;
+                var value = n * minorStep;
                 var pos = origin + value * unit * _scale;
                 var major = n % minor == 0;
                 var len = major ? 10 : 5;
@@ -1012,8 +1009,6 @@ public sealed class PageView : FrameworkElement
                 // Magnified without Shift it falls through to panning below.
                 if (hit is null && _document.IsFree && (_zoom <= 1.001 || toggle))
                 {
-                    // Empty space starts a marquee; magnified and without Shift
-                    // it pans the page instead.
                     StartMarquee(p, keep);
                     return;
                 }
@@ -1277,15 +1272,15 @@ public sealed class PageView : FrameworkElement
         {
             // Example: a left corner snapped with dx = −2 widens a 50 mm frame to 52 mm, and the
             // height scales by 52/50.
-            if (snapX) w = Math.Max(5, r.Width + (left ? -dx : dx));
-            else if (snapY) h = Math.Max(5, r.Height + (top ? -dy : dy));
+            if (snapX) w = Math.Max(MinSizeMm, r.Width + (left ? -dx : dx));
+            else if (snapY) h = Math.Max(MinSizeMm, r.Height + (top ? -dy : dy));
             var scale = snapX ? w / r.Width : snapY ? h / r.Height : 1;
             w = r.Width * scale; h = r.Height * scale;
         }
         else
         {
-            if (snapX) w = Math.Max(5, r.Width + (left ? -dx : dx));
-            if (snapY) h = Math.Max(5, r.Height + (top ? -dy : dy));
+            if (snapX) w = Math.Max(MinSizeMm, r.Width + (left ? -dx : dx));
+            if (snapY) h = Math.Max(MinSizeMm, r.Height + (top ? -dy : dy));
         }
         if (snapX) _guideX = gx;
         if (snapY) _guideY = gy;
@@ -1649,7 +1644,7 @@ public sealed class PageView : FrameworkElement
     {
         bool extend = (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
         // Ctrl alone, not together with Alt, is the shortcut modifier.
-        bool word = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == ModifierKeys.Control;
+        bool ctrl = (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == ModifierKeys.Control;
         var lines = LinesOf(editor.Item);
         int row = lines.Count > 0 ? LineOf(lines, editor.Caret) : 0;
         bool kept = false;
@@ -1666,12 +1661,12 @@ public sealed class PageView : FrameworkElement
             case Key.Back:
                 // With Ctrl the text back to the word boundary is selected first, and Backspace
                 // then removes that selection.
-                if (word && !editor.HasSelection)
+                if (ctrl && !editor.HasSelection)
                     editor.MoveTo(editor.WordBoundary(editor.Caret, -1), true);
                 editor.Backspace();
                 goto case Key.Tab;
             case Key.Delete:
-                if (word && !editor.HasSelection)
+                if (ctrl && !editor.HasSelection)
                     editor.MoveTo(editor.WordBoundary(editor.Caret, 1), true);
                 editor.Delete();
                 goto case Key.Tab;
@@ -1679,7 +1674,7 @@ public sealed class PageView : FrameworkElement
                 int step = e.Key == Key.Left ? -1 : 1;
                 if (editor.HasSelection && !extend) editor.MoveTo(step < 0 ? editor.SelectionStart
                     : editor.SelectionStart + editor.SelectionLength);
-                else editor.MoveTo(word ? editor.WordBoundary(editor.Caret, step) : editor.Caret + step, extend);
+                else editor.MoveTo(ctrl ? editor.WordBoundary(editor.Caret, step) : editor.Caret + step, extend);
                 goto case Key.Tab;
             case Key.Up or Key.Down:
                 if (lines.Count == 0) break;
@@ -1695,34 +1690,34 @@ public sealed class PageView : FrameworkElement
                 goto case Key.Tab;
             case Key.Home:
                 if (lines.Count == 0) break;
-                editor.MoveTo(word ? 0 : lines[row].Start, extend);
+                editor.MoveTo(ctrl ? 0 : lines[row].Start, extend);
                 goto case Key.Tab;
             case Key.End:
                 if (lines.Count == 0) break;
-                editor.MoveTo(word ? editor.Count : LineEnd(lines, row), extend);
+                editor.MoveTo(ctrl ? editor.Count : LineEnd(lines, row), extend);
                 goto case Key.Tab;
-            case Key.A when word:
+            case Key.A when ctrl:
                 editor.SelectAll();
                 goto case Key.Tab;
-            case Key.B when word:
+            case Key.B when ctrl:
                 editor.ToggleBold();
                 goto case Key.Tab;
-            case Key.I when word:
+            case Key.I when ctrl:
                 editor.ToggleItalic();
                 goto case Key.Tab;
-            case Key.U when word:
+            case Key.U when ctrl:
                 editor.ToggleUnderline();
                 goto case Key.Tab;
-            case Key.C when word:
+            case Key.C when ctrl:
                 CopyText(editor);
                 goto case Key.Tab;
-            case Key.X when word:
+            case Key.X when ctrl:
                 // The cut text is removed only once it is on the clipboard, so nothing is lost
                 // while another program holds the clipboard open.
                 if (!CopyText(editor)) goto case Key.Tab;
                 editor.Delete();
                 goto case Key.Tab;
-            case Key.V when word:
+            case Key.V when ctrl:
                 // Pasted as plain text.
                 try
                 {
@@ -1800,7 +1795,7 @@ public sealed class PageView : FrameworkElement
         var bottom = TextToScreen(item, new Point(x, here.Top + here.Height));
         // A white stroke under the black one keeps the caret visible over dark fills.
         dc.DrawLine(new Pen(Brushes.White, 3), top, bottom);
-        dc.DrawLine(new Pen(Brushes.Black, ZoomStep), top, bottom);
+        dc.DrawLine(new Pen(Brushes.Black, 1.2), top, bottom);
     }
 
     private void DrawResolutionBadges(DrawingContext dc)
@@ -1810,7 +1805,7 @@ public sealed class PageView : FrameworkElement
             var r = ToScreen(_document.OutputRect(frame));
             // Frames under 24 pixels wide or 20 high get no badge, and the dpi figure shows only
             // from 90 pixels wide.
-            if (r.Width < Padding || r.Height < 20) continue;
+            if (r.Width < 24 || r.Height < 20) continue;
             var text = new FormattedText(
                 r.Width >= 90 ? $"⚠ {dpi:0} dpi" : "⚠", CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface("Segoe UI"), 11,

@@ -2,7 +2,7 @@
 
 namespace Caldaren.App;
 
-/// <summary>Eine Textzeile einer Seite: erstes Wort, Wortanzahl, Oberkante, Höhe
-/// und die waagerechten Koordinaten <c>X</c>.</summary>
+/// <summary>One laid-out line of a text: its first element, element count, top, height
+/// and the horizontal coordinates <c>X</c>.</summary>
 public sealed record TextLineBox(int Start, int Count, double Top, double Height,
     double[] X);

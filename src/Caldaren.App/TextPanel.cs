@@ -15,7 +15,7 @@ namespace Caldaren.App;
 /// </summary>
 public sealed class TextPanel : StackPanel
 {
-    /// <summary>Current length unit, so sizes read in the same unit as the rest of the plate.</summary>
+    /// <summary>Current length unit, so sizes read in the same unit as the rest of the program.</summary>
     public Func<LengthUnit> Unit { get; set; } = () => LengthUnit.Millimetres;
 
     /// <summary>Images the user has chosen in the left-hand image list.</summary>
@@ -273,8 +273,7 @@ public sealed class TextPanel : StackPanel
             // fonts are only enumerated once the panel shows a text.
             if (fonts.ItemsSource is null)
             {
-                var names = FontNames.Value;
-                fonts.ItemsSource = names;
+                fonts.ItemsSource = FontNames.Value;
             }
             // Clearing first matters because WPF ignores a SelectedItem that is not in the list.
             // The previous text's font would then stay shown for a font the list lacks.
@@ -284,7 +283,7 @@ public sealed class TextPanel : StackPanel
         Children.Add(Row("Fontti", fonts));
 
         StackPanel buttons = new() { Orientation = Orientation.Horizontal };
-        ToggleButton Style(object content, string tip, Func<bool> get, Action<bool> click)
+        ToggleButton StyleToggle(object content, string tip, Func<bool> get, Action<bool> click)
         {
             ToggleButton b = new()
             {
@@ -304,19 +303,19 @@ public sealed class TextPanel : StackPanel
 
         // With an inline editor open these apply to the selected characters. Without one
         // they change the whole text.
-        Style(new TextBlock { Text = "B", FontWeight = FontWeights.Bold }, "Lihavointi (Ctrl+B)",
+        StyleToggle(new TextBlock { Text = "B", FontWeight = FontWeights.Bold }, "Lihavointi (Ctrl+B)",
             () => Editor() is { } e ? e.IsBold(e.CurrentFormat) : _item!.Bold,
             on => Format(e => e.ToggleBold(), t => { t.Bold = on; ChangeAll(t, f => f with { Bold = null }); }));
-        Style(new TextBlock { Text = "I", FontStyle = FontStyles.Italic }, "Kursiivi (Ctrl+I)",
+        StyleToggle(new TextBlock { Text = "I", FontStyle = FontStyles.Italic }, "Kursiivi (Ctrl+I)",
             () => Editor() is { } e ? e.IsItalic(e.CurrentFormat) : _item!.Italic,
             on => Format(e => e.ToggleItalic(), t => { t.Italic = on; ChangeAll(t, f => f with { Italic = null }); }));
         // Underline and strike are character formats, which only a box carries. Without an editor
         // their state is read from the first character.
-        ShowFor(Style(new TextBlock { Text = "U", TextDecorations = TextDecorations.Underline },
+        ShowFor(StyleToggle(new TextBlock { Text = "U", TextDecorations = TextDecorations.Underline },
             "Alleviivaus (Ctrl+U)",
             () => Editor() is { } e ? e.CurrentFormat.Underline : _item!.FormatAt(0).Underline,
             on => Format(e => e.ToggleUnderline(), t => ChangeAll(t, f => f with { Underline = on }))), box: true);
-        ShowFor(Style(new TextBlock { Text = "S", TextDecorations = TextDecorations.Strikethrough }, "Yliviivaus",
+        ShowFor(StyleToggle(new TextBlock { Text = "S", TextDecorations = TextDecorations.Strikethrough }, "Yliviivaus",
             () => Editor() is { } e ? e.CurrentFormat.Strike : _item!.FormatAt(0).Strike,
             on => Format(e => e.ToggleStrike(), t => ChangeAll(t, f => f with { Strike = on }))), box: true);
         Children.Add(Row("Tyyli", buttons));
@@ -434,9 +433,8 @@ public sealed class TextPanel : StackPanel
     private void ShowUserStyles()
     {
         _userStyleButtons.Children.Clear();
-        foreach (UserStyle savedStyle in _userStyles)
+        foreach (UserStyle saved in _userStyles)
         {
-            UserStyle saved = savedStyle;    // the button keeps this one style
             TextItem sample = new()
             {
                 Font = saved.Font, Bold = saved.Bold, Italic = saved.Italic,
@@ -579,7 +577,7 @@ public sealed class TextPanel : StackPanel
         StackPanel section = Section("KOKO JA MUOTO", open: true);
         // With a selection, the shown size is the base size times the selection's scale. Base 20
         // mm at scale 1.5 reads 30 mm.
-        Length(section, "Kirjainkoko", 2, 400, t => Editor() is { } e && e.HasSelection
+        Length(section, "Kirjainkoko", TextItem.MinSizeMm, TextItem.MaxSizeMm, t => Editor() is { } e && e.HasSelection
             ? t.SizeMm * e.CurrentFormat.Scale : t.SizeMm,
             v =>
             {
@@ -596,13 +594,13 @@ public sealed class TextPanel : StackPanel
                 else Edit(t => t.SizeMm = v);
             }, log: true);
 
-        // The box rows are hidden for a single text, but sync still reads them. The fallback of 5
+        // The box rows are hidden for a single text, but sync still reads them. The fallback
         // is their minimum. The `!` on Box only runs from a row that is shown for a box.
-        Length(section, "Leveys", 5, 2000, t => t.Box?.Width ?? 5,
+        Length(section, "Leveys", TextBoxSize.MinMm, TextBoxSize.MaxMm, t => t.Box?.Width ?? TextBoxSize.MinMm,
             v => Edit(t => t.Box = t.Box! with { Width = v }), log: true);
         // `[^1]` is the row that Length has just added.
         ShowFor(section.Children[^1], true);
-        Length(section, "Korkeus", 5, 2000, t => t.Box?.Height ?? 5,
+        Length(section, "Korkeus", TextBoxSize.MinMm, TextBoxSize.MaxMm, t => t.Box?.Height ?? TextBoxSize.MinMm,
             v => Edit(t => t.Box = t.Box! with { Height = v }), log: true);
         ShowFor(section.Children[^1], true);
 
@@ -1268,7 +1266,7 @@ public sealed class TextPanel : StackPanel
     private void Color(Panel parent, string label, Func<TextItem, uint> get, Action<uint> set)
     {
         ColorButton button = new() { HorizontalAlignment = HorizontalAlignment.Left };
-        button.Picked += color => set(color);
+        button.Picked += set;
         parent.Children.Add(Row(label, button));
         _sync.Add(() => button.Color = get(_item!));
     }
@@ -1293,7 +1291,7 @@ public sealed class TextPanel : StackPanel
         // family name that matches its English name.
         SortedSet<string> names = new(StringComparer.CurrentCultureIgnoreCase);
         // Win32FamilyNames is looked up under the en-US culture.
-        var japanese = CultureInfo.GetCultureInfo("en-US");
+        var english = CultureInfo.GetCultureInfo("en-US");
         foreach (var family in Fonts.SystemFontFamilies)
         {
             names.Add(family.Source);
@@ -1301,7 +1299,7 @@ public sealed class TextPanel : StackPanel
             try
             {
                 foreach (Typeface type in family.GetTypefaces())
-                    if (type.TryGetGlyphTypeface(out var glyph) && glyph.Win32FamilyNames.TryGetValue(japanese, out string? name))
+                    if (type.TryGetGlyphTypeface(out var glyph) && glyph.Win32FamilyNames.TryGetValue(english, out string? name))
                         names.Add(name);
             }
             catch (Exception ex) when (ex is IOException or FileFormatException or UnauthorizedAccessException or ArgumentException or NotSupportedException)

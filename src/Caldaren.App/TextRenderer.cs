@@ -80,7 +80,7 @@ public static class TextRenderer
             });
         }
         // A formatting boundary opens a run; each run is measured as one string.
-        IEnumerable<(int Start, int End)> RunEnds(int start, int count)
+        IEnumerable<(int Start, int End)> Runs(int start, int count)
         {
             int run = start;
             for (int i = start + 1; i <= start + count; i++)
@@ -96,7 +96,7 @@ public static class TextRenderer
         string Text(int start, int end) => string.Concat(elements.Skip(start).Take(end - start));
         // What a stretch of elements costs on a line, inter-letter spacing included.
         double LineWidth(int start, int count) => count == 0 ? 0
-            : RunEnds(start, count).Sum(r => Width(formats[r.Start], Text(r.Start, r.End))) + (spacing * (count - 1));
+            : Runs(start, count).Sum(r => Width(formats[r.Start], Text(r.Start, r.End))) + (spacing * (count - 1));
         CharFormat MarkerFormat(int p) => FormatAt(starts[p]) with { Underline = false, Strike = false };
         List<double> indents = markers.Select((marker, p) =>
         {
@@ -128,7 +128,7 @@ public static class TextRenderer
             double height = (rowBaseline + rowDescent) * item.LineSpacing;
             double[] x = new double[text.Count + 1];
             double offset = 0;
-            foreach ((int runStart, int runEnd) in RunEnds(text.Start, text.Count))
+            foreach ((int runStart, int runEnd) in Runs(text.Start, text.Count))
             {
                 for (int i = runStart + 1; i <= runEnd; i++)
                 {
@@ -278,13 +278,13 @@ public static class TextRenderer
                 lines[^1].Add((i, elements[i]));
             }
         }
-        double single = Format(item, "Åg").Height * item.LineSpacing;
+        double lineHeight = Format(item, "Åg").Height * item.LineSpacing;
         double spacing = item.LetterSpacing * ReferenceSize;
         List<double> widths = lines.Select(l =>
             (l.Count == 0 ? 0 : Format(item, string.Concat(l.Select(l => l.Text))).WidthIncludingTrailingWhitespace
              + spacing * (l.Count - 1))).ToList();
         double lineMaxWidth = widths.Max();
-        double height = single * lines.Count;
+        double height = lineHeight * lines.Count;
         List<(int Index, Geometry Shape)> raw = [];
         for (int line = 0; line < lines.Count; line++)
         {
@@ -297,7 +297,7 @@ public static class TextRenderer
                 acc += text;
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    Geometry geometry = Format(item, text).BuildGeometry(new Point(x, line * single));
+                    Geometry geometry = Format(item, text).BuildGeometry(new Point(x, line * lineHeight));
                     if (!geometry.IsEmpty())
                     {
                         raw.Add((index, geometry));
@@ -521,20 +521,20 @@ public static class TextRenderer
         {
             DrawSparkles(dc, item, layout);
         }
-        byte[] glyphs = Mask(ColorFill);
+        byte[] fill = Mask(ColorFill);
         bool glass = backdrop != null && style.Backdrop.Mode != BackdropMode.None;
         byte[]? coverage = (style.Bevel.Enabled || glass || style.Outlines.Count > 0) ? Growth(0) : null;
         double relief = style.Bevel.Width * item.SizeMm * ppm;
         if (glass)
         {
             byte[] surroundings = Mask(backdrop!, false);
-            TextEffects.ApplyBackdrop(glyphs, coverage, surroundings, width, height, relief,
+            TextEffects.ApplyBackdrop(fill, coverage, surroundings, width, height, relief,
                 style.Backdrop.Mode, style.Backdrop.Strength, style.Backdrop.Blur * item.SizeMm * ppm,
                 style.Backdrop.Refraction * item.SizeMm * ppm);
         }
         if (style.Bevel.Enabled)
         {
-            TextEffects.ApplyBevel(glyphs, coverage, width, height, relief, style.Bevel);
+            TextEffects.ApplyBevel(fill, coverage, width, height, relief, style.Bevel);
         }
         // First outline innermost: each ring is the ink beyond the reach of the ones before it
         byte[]? outline = null;
@@ -574,7 +574,7 @@ public static class TextRenderer
         byte[]? sparkles = style.Sparkles.Enabled ? Mask(Sparkles) : null;
         double angle = style.Shadow.Angle * Math.PI / 180;
         double offset = style.Shadow.DistanceMm * ppm;
-        byte[] pixelsOut = TextEffects.Compose(glyphs, width, height, style.Shadow,
+        byte[] pixelsOut = TextEffects.Compose(fill, width, height, style.Shadow,
             Math.Cos(angle) * offset, Math.Sin(angle) * offset, style.Shadow.BlurMm * ppm,
             style.FillOpacity, style.Opacity, outline, style.Glow, style.Glow.Size * item.SizeMm * ppm, sparkles);
         BitmapSource surface = BitmapSource.Create(width, height, 96, 96, PixelFormats.Pbgra32, null, pixelsOut, width * 4);
@@ -641,8 +641,8 @@ public static class TextRenderer
             Point second = Pick();
             // The upper of two picks, so stars lean towards the tops of the letters
             Point at = first.Y < second.Y ? first : second;
-            double random1 = random.NextDouble();
-            double size = sparkles.Size * item.SizeMm * (0.3 + (0.7 * random1 * random1));
+            double roll = random.NextDouble();
+            double size = sparkles.Size * item.SizeMm * (0.3 + (0.7 * roll * roll));
             double waist = size * 0.08;
             StreamGeometry rays = new();
             using (StreamGeometryContext c = rays.Open())
@@ -738,8 +738,7 @@ public static class TextRenderer
                     return Brushes.Silver;
                 }
                 Point at = new(target.X + (target.Width / 2) + (fill.ImageX * target.Width), target.Y + (target.Height / 2) + (fill.ImageY * target.Height));
-                ImageBrush image = new(surface) { ViewportUnits = BrushMappingMode.Absolute, Viewport = new Rect(at.X - (size.Width / 2), at.Y - (size.Height / 2), size.Width, size.Height), Stretch = Stretch.Fill, TileMode = fill.Mirror ? TileMode.FlipXY : TileMode.Tile, Transform = new RotateTransform(fill.ImageRotation, at.X, at.Y) };
-                return image;
+                return new ImageBrush(surface) { ViewportUnits = BrushMappingMode.Absolute, Viewport = new Rect(at.X - (size.Width / 2), at.Y - (size.Height / 2), size.Width, size.Height), Stretch = Stretch.Fill, TileMode = fill.Mirror ? TileMode.FlipXY : TileMode.Tile, Transform = new RotateTransform(fill.ImageRotation, at.X, at.Y) };
             }
             case FillKind.Glitter:
             case FillKind.Diamonds:
@@ -778,9 +777,9 @@ public static class TextRenderer
                     Rect page = new(0, 0, document.PageWidth, document.PageHeight);
                     page.Inflate(500, 500);
                     target.DrawRectangle(Brushes.White, null, page);
-                    if (document.Background is { } covered)
+                    if (document.Background is { } background)
                     {
-                        target.DrawRectangle(new SolidColorBrush(ToColor(covered)), null, page);
+                        target.DrawRectangle(new SolidColorBrush(ToColor(background)), null, page);
                     }
                     PageRenderer.DrawImages(target, document, bitmap, 1, 0, 0, null);
                     Draw(target, document, bitmap, 1, pixelsPerMm, print, 0, 0, below);

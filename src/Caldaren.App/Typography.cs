@@ -4,11 +4,11 @@ using System.Windows.Media.Imaging;
 
 namespace Caldaren.App;
 
+public sealed record TextGlyph(int Index, Geometry Shape, uint? Color = null);
+
 /// <summary>
 /// Lines stays null unless line boxes are supplied; Overflows defaults to false.
 /// </summary>
-public sealed record TextGlyph(int Index, Geometry Shape, uint? Color = null);
-
 public sealed record TextLayout(
     IReadOnlyList<TextGlyph> Glyphs,
     Rect Bounds,
