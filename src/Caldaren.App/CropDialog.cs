@@ -31,7 +31,7 @@ public static class CropDialog
             new("4 : 3", 4.0 / 3),
             new("5 : 4", 5.0 / 4),
             new("16 : 9", 16.0 / 9),
-            new("Passikuva 36 : 47", 36.0 / 47),
+            new("Passikuva 36 : 47", PassportPhoto.Aspect),
             new("A-paperi (√2 : 1)", Math.Sqrt(2)),
         };
         var aspectBox = new System.Windows.Controls.ComboBox

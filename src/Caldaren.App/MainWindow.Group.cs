@@ -246,7 +246,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         if (files.Count > 0)
         {
             PlaceAssets(await ImportFilesAsync(files));
-            ((System.Windows.UIElement)View).Focus();
+            View.Focus();
             return;
         }
         if (image == null) { SetStatus("Leikepöydällä ei ole kuvaa.", true); return; }
@@ -259,7 +259,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             return;
         }
         PlaceAssets(await ImportFilesAsync(new[] { file }));
-        ((System.Windows.UIElement)View).Focus();
+        View.Focus();
         // Jos kuvan yhteydessä on jo annettu varoitus (esimerkiksi pikkukuva), sitä ei peitetä varmuudella.
         if (!_statusWarning) SetStatus("Kuva liitetty leikepöydältä ja tallennettu: "
             + file
@@ -357,7 +357,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         var frame = images[0];
         var rect = frame.Rect;
         // Both sides must be at least 10 mm because that is the smallest sheet dimension.
-        if (rect.Width < 10 || rect.Height < 10)
+        if (rect.Width < PaperSize.MinCustomMm || rect.Height < PaperSize.MinCustomMm)
         {
             SetStatus("Kuva on liian pieni: arkin pienin mitta on 10 mm.", true);
             return;

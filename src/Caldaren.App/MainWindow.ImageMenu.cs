@@ -34,18 +34,17 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         item.Header = header;
         item.IsEnabled = enabled;
         item.InputGestureText = gesture;
-        MenuItem mi = item;
         if (check != null)
         {
-            mi.IsCheckable = true;
-            mi.IsChecked = check.Value;
+            item.IsCheckable = true;
+            item.IsChecked = check.Value;
         }
 
-        mi.Click += delegate
+        item.Click += delegate
         {
             RunImageAction(action);
         };
-        return mi;
+        return item;
     }
 
     /// <summary>
@@ -260,20 +259,19 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         ArtStyle[] all = ArtStyles.All;
         for (int i = 0; i < all.Length; i++)
         {
-            ArtStyle s2 = all[i];
-            style.Items.Add(Item(ArtStyles.Name(s2), delegate
+            ArtStyle artStyle = all[i];
+            style.Items.Add(Item(ArtStyles.Name(artStyle), delegate
             {
                 // Choosing the current style keeps the look as it is.
-                frame.Look = ((frame.Look.Style == s2) ? frame.Look : ArtStyles.WithStyle(frame.Look, s2));
-            }, true, frame.Look.Style == s2));
+                frame.Look = ((frame.Look.Style == artStyle) ? frame.Look : ArtStyles.WithStyle(frame.Look, artStyle));
+            }, true, frame.Look.Style == artStyle));
         }
 
         items.Add(style);
         // Targets are passed as a function so that the selection is read when an item is clicked.
         items.Add(LookTransferMenu(frame, delegate
         {
-            IReadOnlyList<Frame> result = TargetsFor(frame);
-            return result;
+            return TargetsFor(frame);
         }));
         MenuItem decor = new MenuItem { Header = "Kehys ja varjo" };
         // Every decor item starts from the look as it was when the menu was built.
@@ -414,13 +412,13 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     /// </summary>
     private void FitSheet(Frame frame)
     {
-        RectMm printable = SheetArea;
+        RectMm area = SheetArea;
         if (frame.ImagePixelWidth != 0 && frame.ImagePixelHeight != 0)
         {
-            double scale = Math.Min(printable.Width / (double)frame.ImagePixelWidth, printable.Height / (double)frame.ImagePixelHeight);
-            double width = (double)frame.ImagePixelWidth * scale;
-            double height = (double)frame.ImagePixelHeight * scale;
-            frame.Rect = new RectMm(printable.X + (printable.Width - width) / 2.0, printable.Y + (printable.Height - height) / 2.0, width, height);
+            double scale = Math.Min(area.Width / frame.ImagePixelWidth, area.Height / frame.ImagePixelHeight);
+            double width = frame.ImagePixelWidth * scale;
+            double height = frame.ImagePixelHeight * scale;
+            frame.Rect = new RectMm(area.X + (area.Width - width) / 2.0, area.Y + (area.Height - height) / 2.0, width, height);
             SetFit(frame, FitMode.Fill);
         }
     }
@@ -433,8 +431,8 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     {
         if (frame.ImagePixelWidth != 0)
         {
-            double width = (double)frame.ImagePixelWidth / OriginalSizeDpi * 25.4;
-            double height = (double)frame.ImagePixelHeight / OriginalSizeDpi * 25.4;
+            double width = frame.ImagePixelWidth / OriginalSizeDpi * 25.4;
+            double height = frame.ImagePixelHeight / OriginalSizeDpi * 25.4;
             RectMm r = frame.Rect;
             frame.Rect = new RectMm(r.CenterX - width / 2.0, r.CenterY - height / 2.0, width, height);
             SetFit(frame, FitMode.Fill);
@@ -616,15 +614,15 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             return;
         }
 
-        foreach (Frame f2 in images)
+        foreach (Frame target in images)
         {
-            f2.Look = LookTransfer.Merge(f2.Look, clip.Look, parts);
+            target.Look = LookTransfer.Merge(target.Look, clip.Look, parts);
             if (parts.HasFlag(LookParts.Crop))
             {
                 // The crop is mapped into this frame's rotation and sanitized before ResetCrop
                 // places it. This only runs when parts include Crop, which also covers All.
-                f2.Crop = clip.Crop.FromOriented(f2.QuarterTurns).Sanitized();
-                f2.ResetCrop();
+                target.Crop = clip.Crop.FromOriented(target.QuarterTurns).Sanitized();
+                target.ResetCrop();
             }
         }
 
@@ -636,35 +634,35 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     private MenuItem LookTransferMenu(Frame source, Func<IReadOnlyList<Frame>> targets)
     {
         MenuItem root = new MenuItem { Header = "Kopioi ja liitä säädöt" };
-        bool have = _lookClip != null;
+        bool hasClip = _lookClip != null;
         root.Items.Add(Item("Kopioi säädöt", delegate
         {
             CopyLook(source);
         }, source.Image != null, null, "Ctrl+Shift+C"));
         root.Items.Add(new Separator());
         // The disabled item shows what the clip holds at the time the menu opens.
-        string? described = have ? _lookClip!.Describe() : null;
+        string? described = hasClip ? _lookClip!.Describe() : null;
         root.Items.Add(new MenuItem
         {
-            Header = (!have) ? "Leikepöydällä ei ole säätöjä" : ("Leikepöydällä: " + (string.IsNullOrEmpty(described) ? "ei säätöjä" : described)),
+            Header = (!hasClip) ? "Leikepöydällä ei ole säätöjä" : ("Leikepöydällä: " + (string.IsNullOrEmpty(described) ? "ei säätöjä" : described)),
             IsEnabled = false
         });
         root.Items.Add(Item("Liitä kaikki", delegate
         {
             PasteLook(targets(), LookParts.All);
-        }, have, null, "Ctrl+Shift+V"));
+        }, hasClip, null, "Ctrl+Shift+V"));
         root.Items.Add(Item("Liitä vain värit", delegate
         {
             PasteLook(targets(), LookParts.Colors);
-        }, have));
+        }, hasClip));
         root.Items.Add(Item("Liitä vain kehys ja varjo", delegate
         {
             PasteLook(targets(), LookParts.Decoration);
-        }, have));
+        }, hasClip));
         root.Items.Add(Item("Liitä vain rajaus", delegate
         {
             PasteLook(targets(), LookParts.Crop);
-        }, have));
+        }, hasClip));
         return root;
     }
 

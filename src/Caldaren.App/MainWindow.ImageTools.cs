@@ -115,8 +115,8 @@ public partial class MainWindow
                 {
                     byte[] alpha = BackgroundRemoval.Alpha(
                         mask,
-                        1024,
-                        1024,
+                        BackgroundRemoval.ModelSize,
+                        BackgroundRemoval.ModelSize,
                         full.Width,
                         full.Height,
                         choice.Options,
@@ -219,7 +219,7 @@ public partial class MainWindow
         double frameAspect = frame.Rect.Width / Math.Max(0.01, frame.Rect.Height);
 
         // Resizing the frame is offered only for a free, unlocked frame.
-        bool replaceFrame = _document.IsFree && !frame.Locked;
+        bool canResizeFrame = _document.IsFree && !frame.Locked;
         CropDialog.Result? result = CropDialog.Ask(
             this,
             image.Preview(turns),
@@ -227,7 +227,7 @@ public partial class MainWindow
             orientedHeight,
             frame.OrientedCrop,
             frameAspect,
-            replaceFrame,
+            canResizeFrame,
             null);
         if (result is null)
         {
@@ -336,7 +336,7 @@ public partial class MainWindow
                 image.PixelHeight);
             // The longer side of the cropped search image is capped at 1600 and never enlarged.
             // For example, 4000 × 3000 gives 0.4, and 1200 × 900 stays at 1.
-            double scale = Math.Min(1, 1600d / Math.Max(croppedWidth, croppedHeight));
+            double scale = Math.Min(1, (double)FaceDetectionSide / Math.Max(croppedWidth, croppedHeight));
             FormatConvertedBitmap searched = new(
                 image.FullResolution(turns, scale, crop),
                 PixelFormats.Bgra32,
@@ -351,7 +351,7 @@ public partial class MainWindow
             // Face coordinates refer to the scaled search image, so its size is returned with
             // them.
             return (
-                detector.Detect(new BgraImage(pixels, searched.PixelWidth, searched.PixelHeight), 0.75),
+                detector.Detect(new BgraImage(pixels, searched.PixelWidth, searched.PixelHeight), FaceDetector.DefaultThreshold),
                 searched.PixelWidth,
                 searched.PixelHeight);
         }, ct);
@@ -442,10 +442,10 @@ public partial class MainWindow
             RectMm current = frame.Rect;
             // Half of 36 × 47 mm is 18 × 23.5 mm, so the centre stays where it was.
             frame.Rect = new RectMm(
-                current.CenterX - 18,
-                current.CenterY - 23.5,
-                36,
-                47);
+                current.CenterX - PassportPhoto.WidthMm / 2,
+                current.CenterY - PassportPhoto.HeightMm / 2,
+                PassportPhoto.WidthMm,
+                PassportPhoto.HeightMm);
         }
 
         // Only the first face is fitted. Any extra faces are reported as a problem below.
@@ -505,7 +505,7 @@ public partial class MainWindow
         if (!fit.CenterOk)
         {
             problems.Add($"kasvot jäävät {Math.Abs(fit.OffsetMm):0.#} mm sivuun keskeltä " +
-                $"(sallittu {1.5:0.#} mm)");
+                $"(sallittu {PassportPhoto.MaxOffsetMm:0.#} mm)");
         }
         if (!fit.StraightOk)
         {
@@ -646,8 +646,8 @@ public partial class MainWindow
             return true;
         }
         // At most six files are listed. With nine, six are shown followed by "…ja 3 muuta".
-        IEnumerable<string> list = weak.Take(6).Select(w => $"• {Path.GetFileName(w.Item1.Image!.Path)} – {w.Item2:0} dpi");
-        string more = weak.Count > 6 ? $"\n…ja {weak.Count - 6} muuta" : "";
+        IEnumerable<string> list = weak.Take(MaxListedWeakImages).Select(w => $"• {Path.GetFileName(w.Item1.Image!.Path)} – {w.Item2:0} dpi");
+        string more = weak.Count > MaxListedWeakImages ? $"\n…ja {weak.Count - MaxListedWeakImages} muuta" : "";
         string text =
             $"{(weak.Count == 1 ? "Yhden kuvan" : $"{weak.Count} kuvan")} tarkkuus on alle 150 dpi, " +
             $"joten {(weak.Count == 1 ? "se" : "ne")} voi näyttää rakeiselta:\n\n{string.Join("\n", list)}{more}\n\n" +

@@ -61,7 +61,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         MainMenu.Items.Add(TopMenu("_Tiedosto",
             Entry("Uusi työ", () => New_Click(this, new System.Windows.RoutedEventArgs()), "Ctrl+N"),
             Entry("Avaa työ…", () => Open_Click(this, new System.Windows.RoutedEventArgs()), "Ctrl+O"),
-            Recent(),
+            RecentMenu(),
             Entry("Tallenna", () => Save_Click(this, new System.Windows.RoutedEventArgs()), "Ctrl+S"),
             Entry("Tallenna nimellä…", () => SaveAs_Click(this, new System.Windows.RoutedEventArgs()), "Ctrl+Shift+S"),
             Entry("Vie kuvat kansioon…", () => ExportImages_Click(this, new System.Windows.RoutedEventArgs())),
@@ -105,12 +105,12 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             Entry("Käännä kuvakoko", () => Press(RotateCellsButton), enabled: () => RotateCellsButton.IsEnabled, tip: RotateCellsButton.ToolTip),
             Entry("Paras suunta", () => Press(AutoButton), enabled: () => AutoButton.IsEnabled, tip: AutoButton.ToolTip),
             new System.Windows.Controls.Separator(),
-            Group_(),
+            ArrangeMenu(),
             Toggle("Tulosta ylösalaisin", Rotate180Check),
             Toggle("Reunaton", BorderlessCheck),
             Toggle("Sovita tulostusalueelle", FitCheck),
             Toggle("Leikkuumerkit", CropMarksCheck),
-            Bleed()));
+            BleedMenu()));
 
         MainMenu.Items.Add(TopMenu("_Näytä",
             Toggle("Ruudukko", GridCheck),
@@ -147,7 +147,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             Entry("Tietoja Arkista…", ShowAbout)));
 
         // SubmenuOpened bubbles up from every nested menu, so opening any submenu re-runs every
-        // refresh delegate. This is how Entry, Group_, Bleed and the other builders keep their
+        // refresh delegate. This is how Entry, ArrangeMenu, BleedMenu and the other builders keep their
         // enabled, checked and header state current without listening to each control.
         MainMenu.AddHandler(MenuItem.SubmenuOpenedEvent, new System.Windows.RoutedEventHandler((_, _) =>
         {
@@ -266,7 +266,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     }
 
     /// <summary>Valittujen kuvien tasaus, jako ja koon yhtenäistäminen; käytössä vapaassa sommittelussa, kun valittuna on vähintään kaksi.</summary>
-    private MenuItem Group_()
+    private MenuItem ArrangeMenu()
     {
         var top = new MenuItem { Header = "Tasaa ja jaa valitut" };
         top.Items.Add(Entry("Tasaa vasemmalle", () => AlignGroup(AlignMode.Left)));
@@ -313,7 +313,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     }
 
     /// <summary>Leikkausvaran valinta; valittu rivi seuraa leikkausvaran valintalaatikkoa.</summary>
-    private MenuItem Bleed()
+    private MenuItem BleedMenu()
     {
         const string menuTip = "Kuva jatkuu ruudun reunan yli, jolloin leikkausvirhe ei jätä valkoista reunaa. "
             + "Ei koske ruutuja, joissa on pyöristys tai reunaviiva, eikä Sovita-tilaa.";
@@ -342,7 +342,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         return top;
     }
 
-    private MenuItem Recent()
+    private MenuItem RecentMenu()
     {
         var top = new MenuItem { Header = "Viimeksi avatut" };
         top.SubmenuOpened += (_, e) =>
@@ -451,8 +451,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         var top = new MenuItem { Header = "Järjestä kuvalista" };
         foreach (var order in OrderChoices)
         {
-            var choice = order;
-            top.Items.Add(Entry(ImageOrdering.Describe(order), () => ChooseOrder(choice), isChecked: () => _settings.ImageOrder == choice));
+            top.Items.Add(Entry(ImageOrdering.Describe(order), () => ChooseOrder(order), isChecked: () => _settings.ImageOrder == order));
         }
         top.Items.Add(new System.Windows.Controls.Separator());
         // Reversing passes the current order, so only the direction changes.
