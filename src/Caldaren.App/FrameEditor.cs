@@ -312,8 +312,7 @@ public sealed class FrameEditor : StackPanel
 
         var dpi = ImagePlacement.EffectiveDpi(frame.ImageRect(rect), frame.ImagePixelWidth, frame.ImagePixelHeight);
         var level = Resolution.Classify(dpi);
-        var verb = Resolution.Describe(level);
-        _dpi.Text = $"Tarkkuus {dpi:0} dpi – {verb}\n{frame.ImagePixelWidth} × {frame.ImagePixelHeight} px";
+        _dpi.Text = $"Tarkkuus {dpi:0} dpi – {Resolution.Describe(level)}\n{frame.ImagePixelWidth} × {frame.ImagePixelHeight} px";
         _dpi.Foreground = level switch
         {
             ResolutionLevel.Good => Brushes.DarkGreen,
@@ -324,7 +323,7 @@ public sealed class FrameEditor : StackPanel
         // An upscale is offered only below the Good level, for images not already upscaled, and
         // never for passport-size frames. The target is 220 dpi.
         var factor = (level != ResolutionLevel.Good && !IsUpscaled(frame.Image!) && !isPassport)
-            ? Upscaling.Suggest(frame.Image!.PixelWidth, frame.Image.PixelHeight, dpi, 220)
+            ? Upscaling.Suggest(frame.Image!.PixelWidth, frame.Image.PixelHeight, dpi, Resolution.GoodDpi)
             : null;
         // 0 stands for no suggestion. The button is hidden in that case, so a factor of 0 is never
         // sent.
@@ -451,8 +450,8 @@ public sealed class FrameEditor : StackPanel
         // The slider works in natural-log space, so the range runs from 20 % to 800 % and each
         // step is proportional. For example, Value 0 means Exp(0) = 1, which is 100 %. Bounds are
         // set before Value so the value is clamped to them.
-        _zoom.Minimum = System.Math.Log(0.2);
-        _zoom.Maximum = System.Math.Log(8);
+        _zoom.Minimum = System.Math.Log(ImagePlacement.MinZoom);
+        _zoom.Maximum = System.Math.Log(ImagePlacement.MaxZoom);
         _zoom.Value = System.Math.Log(frame.Zoom);
         _showingZoom = false;
         _zoomLabel.Text = $"{frame.Zoom * 100:0} %";

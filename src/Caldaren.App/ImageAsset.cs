@@ -29,8 +29,8 @@ public sealed class ImageAsset
             return $"{Path}\n" +
                    $"{PixelWidth} × {PixelHeight} pistettä ({(double)PixelWidth * PixelHeight / 1_000_000:0.#} Mpx)\n" +
                    $"Tarkka tuloste (300 dpi): {size(300)}\n" +
-                   $"Hyvä tuloste (220 dpi): {size(220)}\n" +
-                   $"Vähimmäiskoko (150 dpi): {size(150)}";
+                   $"Hyvä tuloste (220 dpi): {size(Resolution.GoodDpi)}\n" +
+                   $"Vähimmäiskoko (150 dpi): {size(Resolution.FairDpi)}";
         }
     }
 
@@ -61,10 +61,9 @@ public sealed class ImageAsset
             Taken = ReadTaken(frame);
         }
         Modified = File.GetLastWriteTime(path);
-        int o = _orientation;
         // EXIF orientations 5 to 8 include a quarter turn, so width and height swap. A raw
         // 4000×3000 frame with orientation 6 reports 3000×4000.
-        bool quarter = o is >= 5 and <= 8;
+        bool quarter = _orientation is >= 5 and <= 8;
         PixelWidth = quarter ? _rawHeight : _rawWidth;
         PixelHeight = quarter ? _rawWidth : _rawHeight;
         Thumbnail = DecodeLimited(ThumbnailSize);
@@ -87,8 +86,8 @@ public sealed class ImageAsset
         try
         {
             // Cap the decoded source at 5000 px on the long side so a small crop still gets a sharp preview.
-            int source = crop.IsFull ? PreviewSize : (int)Math.Clamp(PreviewSize / Math.Max(crop.Width, crop.Height), PreviewSize, MaxCroppedPreviewSource);
-            result = CropTo(Rotate(DecodeLimited(source), quarterTurns), crop.ToOriented(quarterTurns));
+            int longestSide = crop.IsFull ? PreviewSize : (int)Math.Clamp(PreviewSize / Math.Max(crop.Width, crop.Height), PreviewSize, MaxCroppedPreviewSource);
+            result = CropTo(Rotate(DecodeLimited(longestSide), quarterTurns), crop.ToOriented(quarterTurns));
         }
         catch (Exception e) when (IsLoadError(e)) { return CropTo(Rotate(Thumbnail, quarterTurns), crop.ToOriented(quarterTurns)); }
         Previews[key] = PreviewOrder.AddFirst((key, result));

@@ -18,9 +18,9 @@ public static class ImageLoader
         await Task.WhenAll(Enumerable.Range(0, paths.Count).Select(async i =>
         {
             // Assets that are already known skip the semaphore and do not advance progress.
-            if (known.TryGetValue(paths[i], out ImageAsset? own))
+            if (known.TryGetValue(paths[i], out ImageAsset? existing))
             {
-                results[i] = own;
+                results[i] = existing;
                 return;
             }
             await slots.WaitAsync();

@@ -46,7 +46,7 @@ public sealed partial class LookPanel
     void BuildAdvanced(Panel content)
     {
         var advBody = new StackPanel { Margin = new Thickness(0, 2, 0, 4) };
-        var advanced = new Expander
+        _advanced = new Expander
         {
             Header = new TextBlock
             {
@@ -57,7 +57,6 @@ public sealed partial class LookPanel
             Content = advBody,
             Margin = new Thickness(0, 8, 0, 4),
         };
-        _advanced = advanced;
         _advanced.Expanded += (_, _) => { if (_frame != null) UpdateHistogram(); };
         content.Children.Add(_advanced);
 
@@ -127,7 +126,7 @@ public sealed partial class LookPanel
         _sync.Add(() =>
         {
             ShowCurve();
-            for (int i = 0; i < 4; i++) radios[i].IsChecked = Array.IndexOf(radios, radios[i]) == _channel;
+            for (int i = 0; i < 4; i++) radios[i].IsChecked = i == _channel;
         });
 
         // Levels

@@ -40,9 +40,9 @@ public sealed partial class LookPanel
         var amount = Slider(styleBody, "Voimakkuus", 0, 1,
             l => l.StyleAmount, (l, v) => l with { StyleAmount = Math.Round(v * 20) / 20 },
             v => $"{v * 100:0} %", rest: 1);
-        var levels = Slider(styleBody, "Värisävyjä", 2, 16,
+        var levels = Slider(styleBody, "Värisävyjä", 2, ArtStyles.MaxLevels,
             l => l.StyleLevels, (l, v) => l with { StyleLevels = (int)Math.Round(v) },
-            v => v >= 16 ? "kaikki" : $"{v:0}", rest: -1000);
+            v => v >= ArtStyles.MaxLevels ? "kaikki" : $"{v:0}", rest: -1000);
         void Sync()
         {
             var t = _frame!.Look;

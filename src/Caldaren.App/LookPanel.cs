@@ -94,7 +94,7 @@ public sealed partial class LookPanel : StackPanel
             l => l.Contrast, (l, v) => l with { Contrast = v }, v => $"{v * 100:+0;-0;0} %");
         Slider(basic, "Värikylläisyys", 0, 2,
             l => l.Saturation, (l, v) => l with { Saturation = v }, v => $"{v * 100:0} %");
-        Slider(basic, "Terävöinti", 0, 1,
+        Slider(basic, "Terävöinti", 0, ImageLook.MaxSharpen,
             l => l.Sharpen, (l, v) => l with { Sharpen = Math.Round(v * 20) / 20 }, v => $"{v * 100:0} %");
 
         var redEye = new CheckBox
@@ -142,10 +142,10 @@ public sealed partial class LookPanel : StackPanel
         // Corners move in half-millimetre steps (12.3 gives 24.6, rounds to 25, stores 12.5). The
         // border below moves in quarter steps (3.1 gives 12.4, rounds to 12, stores 3.0). The
         // readout follows the current unit.
-        Slider(basic, "Pyöristys", 0, 60,
+        Slider(basic, "Pyöristys", 0, ImageLook.MaxCornerMm,
             l => l.CornerMm, (l, v) => l with { CornerMm = Math.Round(v * 2) / 2 },
             v => Units.Format(v, Unit()));
-        Slider(basic, "Reunaviiva", 0, 10,
+        Slider(basic, "Reunaviiva", 0, ImageLook.MaxBorderMm,
             l => l.BorderMm, (l, v) => l with { BorderMm = Math.Round(v * 4) / 4 },
             v => Units.Format(v, Unit()));
         var color = new ColorButton { HorizontalAlignment = HorizontalAlignment.Left };
@@ -155,10 +155,10 @@ public sealed partial class LookPanel : StackPanel
         colorRow.Children.Add(color);
         basic.Children.Add(colorRow);
         _sync.Add(() => color.Color = _frame!.Look.BorderColor);
-        Slider(basic, "Passepartout", 0, 30,
+        Slider(basic, "Passepartout", 0, ImageLook.MaxMatMm,
             l => l.MatMm, (l, v) => l with { MatMm = Math.Round(v * 2) / 2 },
             v => Units.Format(v, Unit()));
-        Slider(basic, "Alareuna lisää", 0, 30,
+        Slider(basic, "Alareuna lisää", 0, ImageLook.MaxMatMm,
             l => l.MatBottomMm, (l, v) => l with { MatBottomMm = Math.Round(v * 2) / 2 },
             v => Units.Format(v, Unit()));
         var matColor = new ColorButton { HorizontalAlignment = HorizontalAlignment.Left };
@@ -174,7 +174,7 @@ public sealed partial class LookPanel : StackPanel
         matColorRow.Children.Add(matColor);
         basic.Children.Add(matColorRow);
         _sync.Add(() => matColor.Color = _frame!.Look.MatColor);
-        Slider(basic, "Varjo", 0, 12,
+        Slider(basic, "Varjo", 0, ImageLook.MaxShadowMm,
             l => l.ShadowMm, (l, v) => l with { ShadowMm = Math.Round(v * 2) / 2 },
             v => Units.Format(v, Unit()));
 
@@ -282,7 +282,7 @@ public sealed partial class LookPanel : StackPanel
         Func<ImageLook, double> get, Func<ImageLook, double, ImageLook> set,
         Func<double, string> format, double? rest = null)
     {
-        var value = new TextBlock
+        var readout = new TextBlock
         {
             Width = 48,
             TextAlignment = TextAlignment.Right,
@@ -296,8 +296,8 @@ public sealed partial class LookPanel : StackPanel
             IsMoveToPointEnabled = true,
         };
         var body = new DockPanel();
-        DockPanel.SetDock(value, Dock.Right);
-        body.Children.Add(value);
+        DockPanel.SetDock(readout, Dock.Right);
+        body.Children.Add(readout);
         body.Children.Add(slider);
         var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
         var caption = new TextBlock { Text = label, Width = 92, VerticalAlignment = VerticalAlignment.Center };
@@ -321,7 +321,7 @@ public sealed partial class LookPanel : StackPanel
             // slider position.
             double current = get(_frame!.Look);
             slider.Value = current;
-            value.Text = format(current);
+            readout.Text = format(current);
         });
         return row;
     }

@@ -311,7 +311,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
             || TemplateList.SelectedItem is not Template template) return;
         // Read before the template changes, so it reflects the layout being left. Empty frames are
         // removed only when coming from a non-free layout.
-        bool changingMode = _document.IsFree;
+        bool wasFree = _document.IsFree;
         _document.Template = template;
         // Cell rotation was chosen for the previous template and cannot carry over.
         _document.RotateCells = false;
@@ -331,7 +331,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }
         // When switching to a free layout, drop the empty frames the previous
         // layout left on each page.
-        if (template.Kind == TemplateKind.Free && !changingMode)
+        if (template.Kind == TemplateKind.Free && !wasFree)
             foreach (PageDocument page in _pages.Pages)
                 page.Frames.RemoveAll(f => !f.HasContent);
         ApplyLayout();

@@ -88,10 +88,10 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
 
             string? original = orphan.OriginalPath;
             string what = original == null ? "nimetön työ" : $"”{Path.GetFileNameWithoutExtension(original)}”";
-            string count = orphans.Count > 1 ? $" ({orphans.IndexOf(orphan) + 1} / {orphans.Count})" : "";
+            string position = orphans.Count > 1 ? $" ({orphans.IndexOf(orphan) + 1} / {orphans.Count})" : "";
             var choice = MessageBox.Show(this,
                 $"Caldaren sulkeutui odottamatta.\n\n" +
-                $"Automaattisesti tallennettu kopio{count}: {what}, {orphan.SavedAt:d.M.yyyy HH:mm}.\n\n" +
+                $"Automaattisesti tallennettu kopio{position}: {what}, {orphan.SavedAt:d.M.yyyy HH:mm}.\n\n" +
                 $"Kyllä = palauta työ\nEi = hylkää kopio\nPeruuta = päätä myöhemmin (kysytään seuraavalla käynnistyksellä)",
                 "Caldaren – palautus", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
 
@@ -187,11 +187,11 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         // New shapes step 0, 6, … 30 mm down and right, cycling every six frames, so repeated
         // additions don't land exactly on top of each other. Example: 8 frames gives 8 % 6 * 6 =
         // 12 mm.
-        int index = _document.Frames.Count % 6 * 6;
+        int offset = _document.Frames.Count % 6 * 6;
         var frame = new Frame
         {
             Shape = style,
-            Rect = new RectMm((_document.PageWidth - width) / 2 + index, (_document.PageHeight - height) / 2 + index, width, height)
+            Rect = new RectMm((_document.PageWidth - width) / 2 + offset, (_document.PageHeight - height) / 2 + offset, width, height)
         };
         _document.Frames.Add(frame);
         View.Selected = frame;
@@ -277,7 +277,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
     private static string TemplatesFolder =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Caldaren-pohjat");
 
-    private static bool IsTemplateFile(string path) => string.Equals(Path.GetExtension(path), ".arp", StringComparison.OrdinalIgnoreCase);
+    private static bool IsTemplateFile(string path) => string.Equals(Path.GetExtension(path), LayoutTemplate.Extension, StringComparison.OrdinalIgnoreCase);
 
     private void InitLayoutTemplates()
     {
@@ -449,7 +449,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         {
             Title = "Tallenna pohjaksi",
             Filter = TemplateFilter,
-            DefaultExt = ".arp",
+            DefaultExt = LayoutTemplate.Extension,
             FileName = Path.GetFileNameWithoutExtension(_templatePath ?? _projectPath ?? "Oma pohja"),
             InitialDirectory = _templatePath != null ? Path.GetDirectoryName(_templatePath) : TemplatesFolder,
         };
@@ -464,7 +464,7 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         try
         {
             using (new WaitCursor())
-                result = WorkPackage.Save(path, LayoutTemplate.FromWork(work), null, default, "application/x-caldaren-pohja");
+                result = WorkPackage.Save(path, LayoutTemplate.FromWork(work), null, default, LayoutTemplate.MimeType);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ShowError("Pohjan tallennus epäonnistui", ex); return false; }
 
@@ -496,13 +496,13 @@ public partial class MainWindow : Window, IPrintHost, IUpdateHost
         }
 
         View.ClearSelection();
-        int untouched = _pages.FillSlots(images);
+        int unplaced = _pages.FillSlots(images);
         View.Document = _document;
         RefreshAll();
         // A result of zero or less means every image found a slot.
-        SetStatus(untouched <= 0
+        SetStatus(unplaced <= 0
             ? $"Kuvat sijoitettu pohjan paikkoihin ({_pages.Count} {(_pages.Count == 1 ? "caldaren" : "arkkia")})."
-            : $"Pohjassa ei ole tyhjiä kuvapaikkoja: {untouched} kuvaa jäi sijoittamatta.", warning: untouched > 0);
+            : $"Pohjassa ei ole tyhjiä kuvapaikkoja: {unplaced} kuvaa jäi sijoittamatta.", warning: unplaced > 0);
     }
 
     private void InitUndo()

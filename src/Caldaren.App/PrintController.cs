@@ -113,15 +113,12 @@ public sealed partial class PrintController
             return false;
         }
 
-        bool changed;
         try
         {
             if (!Printer.ShowDriverDialog(new WindowInteropHelper(_host.Owner).Handle, Setup.Ticket))
             {
                 return false;
             }
-
-            changed = true;
         }
         catch (Exception ex) when (PrinterService.IsPrinterError(ex))
         {
@@ -138,7 +135,7 @@ public sealed partial class PrintController
         // The orientation is kept when the ticket leaves it unspecified.
         Document.Landscape = Printer.TicketLandscape ?? Document.Landscape;
         Document.Borderless = Printer.TicketBorderless;
-        return changed;
+        return true;
     }
 
     /// <summary>Säädetään venyttelyn kompensaatio tulostuksen jälkeen mitatusta arkista.</summary>

@@ -58,12 +58,12 @@ public static class PrintPreviewDialog
             Margin = new Thickness(0, 12, 0, 0),
         });
 
-        var previous = Bar("‹", "Edellinen arkki");
-        var next = Bar("›", "Seuraava arkki");
+        var previous = BarButton("‹", "Edellinen arkki");
+        var next = BarButton("›", "Seuraava arkki");
         var pageText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
-        var printCurrent = Bar("Tulosta tämä arkki", canPrint ? null : "Valitse ensin tulostin.");
-        var printAll = Bar("Tulosta kaikki arkit", canPrint ? null : "Valitse ensin tulostin.");
-        var close = Bar("Sulje", null);
+        var printCurrent = BarButton("Tulosta tämä arkki", canPrint ? null : "Valitse ensin tulostin.");
+        var printAll = BarButton("Tulosta kaikki arkit", canPrint ? null : "Valitse ensin tulostin.");
+        var close = BarButton("Sulje", null);
         close.IsCancel = true;
         printCurrent.IsEnabled = printAll.IsEnabled = canPrint;
         // Paging and printing all make sense only with several pages.
@@ -139,7 +139,7 @@ public static class PrintPreviewDialog
         }
     }
 
-    private static Button Bar(string text, string? tip) => new()
+    private static Button BarButton(string text, string? tip) => new()
     {
         Content = text,
         ToolTip = tip,

@@ -35,8 +35,7 @@ public static class PrintIssues
         // null is not counted.
         var clipped = doc.Frames.Count(f =>
         {
-            var a = doc.VisibleImageRect(f);
-            return a is { } r && !doc.Printable.Contains(r, 0.2);
+            return doc.VisibleImageRect(f) is { } r && !doc.Printable.Contains(r, 0.2);
         });
         if (clipped > 0)
             issues.Add(new PrintIssue(true, clipped == 1
@@ -57,7 +56,7 @@ public static class PrintIssues
                 $"{Path.GetFileName(w.frame.Image.Path)} ({w.dpi:0} dpi)"));
             var more = weak.Count > MaxListed ? $" ja {weak.Count - MaxListed} muuta" : "";
             issues.Add(new PrintIssue(true,
-                $"Heikko tarkkuus (alle {150.0:0} dpi): {names}{more}. " +
+                $"Heikko tarkkuus (alle {Resolution.FairDpi:0} dpi): {names}{more}. " +
                 "Kuvan voi suurentaa tekoälyllä: hiiren oikea nappi kuvan päällä."));
         }
 
